@@ -1,7 +1,8 @@
 using Abp.Dependency;
+using Abp.Localization.Dictionaries;
+using Abp.Localization.Dictionaries.Xml;
 using Abp.Modules;
 using Abp.Reflection.Extensions;
-using Bpm.Core;
 
 namespace Bpm.DynamicQL
 {
@@ -9,6 +10,12 @@ namespace Bpm.DynamicQL
     {
         public override void PreInitialize()
         {
+            Configuration.Localization.Sources.Add(
+                new DictionaryBasedLocalizationSource(
+                    "Bpm",
+                    new XmlEmbeddedFileLocalizationDictionaryProvider(
+                        typeof(BpmDynamicQLModule).GetAssembly(),
+                        "Bpm.DynamicQL.Localization")));
         }
 
         public override void Initialize()

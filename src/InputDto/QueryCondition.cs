@@ -13,7 +13,7 @@ namespace Bpm.DynamicQL.InputDto
         /// <summary>
         /// Value of condition
         /// </summary>
-        public object Filter { get; set; }
+        public dynamic Filter { get; set; }
 
         /// <summary>
         /// Field column name

@@ -1,4 +1,3 @@
-using Bpm.Extension;
 using System;
 
 namespace Bpm.DynamicQL.InputDto

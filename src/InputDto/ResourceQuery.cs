@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Bpm.DynamicQL.Common.BpmEntity;
 using Bpm.DynamicQL.Utils;
 using static Bpm.DynamicQL.Utils.CommonHelper;
 using Abp.Domain.Repositories;
-using Bpm.Entity.Security;
 using Abp.Runtime.Validation;
 using Abp.Domain.Entities;
 using Bpm.DynamicQL.Common;
-using Bpm.Entity.Common;
 using Abp.UI;
 using Abp.Extensions;
 using Abp.Reflection.Extensions;

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Bpm.Entity.Common;
 
 using Bpm.DynamicQL.Common;
 

@@ -3,7 +3,6 @@ using Bpm.DynamicQL.Common;
 using Bpm.DynamicQL.InputDto;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.Workflow.DynamicEntities;
-using Bpm.Workflow.EntityFrameWorkCore.DynamicServices;
 using System;
 using System.Linq;
 

@@ -1,0 +1,10 @@
+namespace Bpm.Resources
+{
+    public interface IResourceManager
+    {
+    }
+
+    public class ResourceManager : BpmDomainServiceBase, IResourceManager
+    {
+    }
+}
