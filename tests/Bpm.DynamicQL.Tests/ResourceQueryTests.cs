@@ -1,0 +1,107 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Abp.UI;
+using Xunit;
+
+namespace Bpm.DynamicQL.Tests
+{
+    [Collection("database")]
+    public class ResourceQueryTests
+    {
+        private readonly DatabaseFixture _database;
+
+        public ResourceQueryTests(DatabaseFixture database)
+        {
+            _database = database;
+        }
+
+        [Fact]
+        public async Task Resources_joins_filters_sorts_and_pages_the_tenants_documents()
+        {
+            var (total, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers c"",
+                ""columns"": [""c.name"", ""o.total""],
+                ""joins"": [{ ""sid"": ""customers c"", ""tid"": ""orders o"", ""sf"": ""Id"", ""tf"": ""customerId"" }],
+                ""filter"": [""c.city"", ""="", ""Izmir""],
+                ""query"": { ""glue"": ""and"", ""rules"": [{ ""field"": ""o.total"", ""type"": ""number"", ""condition"": { ""type"": ""greater"", ""filter"": ""5"" } }] },
+                ""sort"": [{ ""selector"": ""o.total"" }],
+                ""skip"": 1,
+                ""take"": 1
+            }", 1);
+
+            Assert.Equal(2, total);
+            Assert.Equal(@"{""name"":""Ann Ltd"",""total"":100}", documents.Single().ToString(Newtonsoft.Json.Formatting.None));
+
+            (total, documents) = await _database.Query("resources", @"{ ""key"": ""customers"", ""columns"": [""count""], ""group"": [{ ""selector"": ""city"" }] }", 1);
+
+            Assert.Equal(new[] { "Ankara:1", "Izmir:2" }, documents.Select(d => $"{d["city"]}:{d["count"]}").OrderBy(s => s));
+        }
+
+        [Fact]
+        public async Task Resources_without_columns_gives_whole_documents_of_the_session_tenant_newest_first()
+        {
+            var (total, documents) = await _database.Query("resources", @"{ ""key"": ""customers"" }", 1);
+
+            Assert.Equal(3, total);
+            Assert.Equal(new[] { "Cey AS", "Bee Inc", "Ann Ltd" }, documents.Select(d => (string)d["customers"]["name"]));
+            Assert.Equal(2, (int)documents[2]["customers"]["CreatorUserId"]);
+
+            (_, documents) = await _database.Query("resources", @"{ ""key"": ""customers"" }");
+
+            Assert.Equal("Host Co", (string)documents.Single()["customers"]["name"]);
+        }
+
+        [Fact]
+        public async Task DeletedResources_gives_only_deleted_documents()
+        {
+            var (total, documents) = await _database.Query("deletedResources", @"{ ""key"": ""customers"" }", 1);
+
+            Assert.Equal(1, total);
+            Assert.Equal("Gone Co", (string)documents.Single()["customers"]["name"]);
+        }
+
+        [Fact]
+        public async Task TenantResources_from_the_host_gives_every_tenants_documents_with_their_tenant()
+        {
+            var (total, documents) = await _database.Query("tenantResources", @"{ ""key"": ""customers"" }");
+
+            Assert.Equal(4, total);
+            Assert.Equal(new[] { "Ann Ltd:acme", "Bee Inc:acme", "Cey AS:acme", "Globex Buyer:globex" },
+                documents.Select(d => $"{d["customers"]["name"]}:{d["tenant"]["tenancyName"]}").OrderBy(s => s));
+
+            (_, documents) = await _database.Query("tenantResources", @"{ ""key"": ""customers"", ""tenantId"": 2 }");
+
+            Assert.Equal("Globex Buyer", (string)documents.Single()["customers"]["name"]);
+        }
+
+        [Fact]
+        public async Task TenantResourcesFromHost_with_tenant_zero_matches_the_key_in_all_tenants()
+        {
+            var (total, documents) = await _database.Query("tenantResourcesFromHost", @"{ ""key"": ""customers"", ""tenantId"": 0 }");
+
+            Assert.Equal(5, total);
+            Assert.Equal(new[] { "Ann Ltd", "Bee Inc", "Cey AS", "Globex Buyer", "Host Co" },
+                documents.Select(d => (string)d["customers"]["name"]).OrderBy(s => s));
+        }
+
+        [Fact]
+        public async Task Queries_refuse_a_missing_key_an_unknown_key_and_tenant_sessions_for_tenant_resources()
+        {
+            var missing = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources", "{}", 1));
+            Assert.Equal("Please specify resource key", missing.Message);
+
+            var unknown = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources", @"{ ""key"": ""suppliers"" }", 1));
+            Assert.Equal("Resource not found: suppliers", unknown.Message);
+
+            var otherTenants = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources", @"{ ""key"": ""orders"" }", 2));
+            Assert.Equal("Resource not found: orders", otherTenants.Message);
+
+            var join = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources",
+                @"{ ""key"": ""customers c"", ""joins"": [{ ""sid"": ""customers c"", ""tid"": ""suppliers s"" }] }", 1));
+            Assert.Equal("Resource not found: suppliers", join.Message);
+
+            var tenant = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("tenantResources", @"{ ""key"": ""customers"" }", 1));
+            Assert.Equal("You have no permission", tenant.Message);
+        }
+    }
+}
