@@ -227,7 +227,7 @@ namespace Bpm.DynamicQL.Apps
 
                 if (input.IncludeActivities.HasValue && input.IncludeActivities.Value)
                 {
-                    var activitySelectQuery = CommonHelper.GetJonBuildObjectActivities(activityInstanceAs, appCode);
+                    var activitySelectQuery = CommonHelper.GetJonBuildObjectActivities(activityInstanceAs, mainkeyAs);
                     jsonBuildObject += ", " + activitySelectQuery;
                     columns += "," + activitySelectQuery;
                 }

@@ -12,9 +12,8 @@ namespace Bpm.DynamicQL.InputDto
     public class ResourceGroup : IShouldNormalize
     {
         /// <summary>
-        /// This runs before any property is assigned, so Field and Selector are both null at this
-        /// point. Field always starts null, and Selector is never copied into it by
-        /// deserialization.
+        /// This runs before any property is assigned, so it cannot hand Selector on to Field or
+        /// GroupInterval on to By; GroupBuilder.GroupBuild does both when the group is built.
         /// </summary>
         public ResourceGroup()
         {
@@ -24,8 +23,6 @@ namespace Bpm.DynamicQL.InputDto
                 Field = Selector;
             }
 
-            // The test is for null or empty, so By receives only a null or empty value; it does
-            // not map a real interval.
             if (string.IsNullOrEmpty(GroupInterval))
             {
                 By = GroupInterval;

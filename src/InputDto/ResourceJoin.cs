@@ -134,9 +134,9 @@ namespace Bpm.DynamicQL.InputDto
             return RemoveInvalidWords(JoinType, allowedWords);
         }
         /// <summary>
-        /// Keeps only whole words from the lower-case allow-list, in their original order. "LEFT
-        /// JOIN" yields "" and "left outer join x" yields "left outer join"; a non-null input with
-        /// no allowed word returns an empty string, not the default.
+        /// Keeps only whole words from the allow-list, compared in any case, in their original order
+        /// and as given. "LEFT JOIN" yields "LEFT JOIN" and "left outer join x" yields "left outer
+        /// join"; a non-null input with no allowed word returns an empty string, not the default.
         /// </summary>
         private static string RemoveInvalidWords(string joinType, HashSet<string> allowedWords)
         {
@@ -150,7 +150,7 @@ namespace Bpm.DynamicQL.InputDto
 
             foreach (var word in words)
             {
-                if (allowedWords.Contains(word))
+                if (allowedWords.Contains(word.ToLower()))
                 {
                     validWords.Add(word);
                 }

@@ -514,7 +514,7 @@ namespace Bpm.DynamicQL.Resources
                 {
                     if (!TenantId.HasValue)
                         where = $" WHERE \"{mainkeyAs}\".\"{AppConsts.TenantIdField}\" IS NULL AND \"{mainkeyAs}\".\"IsDeleted\"=false " +
-                            $"AND {mainkeyAs}.\"{AppConsts.DynamicEntityDefinitionIdField}\" ={mainKey.Id}";
+                            $"AND \"{mainkeyAs}\".\"{AppConsts.DynamicEntityDefinitionIdField}\" ={mainKey.Id}";
                     else if (TenantId == 0)
                     {
                         where = $" WHERE \"{mainkeyAs}\".\"IsDeleted\"=false " +
@@ -757,7 +757,7 @@ namespace Bpm.DynamicQL.Resources
                 {
                     if (!TenantId.HasValue)
                         where = $" WHERE \"{mainkeyAs}\".\"{AppConsts.TenantIdField}\" IS NULL AND \"{mainkeyAs}\".\"IsDeleted\"=true " +
-                            $"AND {mainkeyAs}.\"{AppConsts.DynamicEntityDefinitionIdField}\" ={mainKey.Id}";
+                            $"AND \"{mainkeyAs}\".\"{AppConsts.DynamicEntityDefinitionIdField}\" ={mainKey.Id}";
                     else
                         where = $" WHERE (( \"{mainkeyAs}\".\"{AppConsts.TenantIdField}\"={TenantId} OR \"{mainkeyAs}\".\"{AppConsts.IsCommonField}\"=true )) AND \"{mainkeyAs}\".\"IsDeleted\"=true " +
                             $"AND \"{mainkeyAs}\".\"{AppConsts.DynamicEntityDefinitionIdField}\" ={mainKey.Id}";
@@ -997,7 +997,7 @@ namespace Bpm.DynamicQL.Resources
                         else
                             where = $" WHERE \"{mainkeyAs}\".\"{AppConsts.TenantIdField}\"={input.TenantId} AND \"{mainkeyAs}\".\"IsDeleted\"=false " +
                                 $"AND \"{resourceDef}\".\"Key\" =@resourceKey";
-                        parameters.Add(new NpgsqlParameter("resourceKey", input.Key));
+                        parameters.Add(new NpgsqlParameter("resourceKey", mainKey.Key));
                         selectQuery += $"\"{AppConsts.DynamicEntity}\" AS \"{mainkeyAs}\"";
                     }
                     else

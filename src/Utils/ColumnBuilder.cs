@@ -107,9 +107,9 @@ namespace Bpm.DynamicQL.Utils
 
             var tableData = SplitTableAndColumnName(sumColumn, tableNames);
 
-            if (!tableNames.ContainsKey(tableData.Key))
+            if (!tableNames.ContainsKey(tableData.TableName))
             {
-                throw new UserFriendlyException("table " + tableData.Key + " not found in sum");
+                throw new UserFriendlyException("table " + tableData.TableName + " not found in sum");
             }
 
             string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
@@ -142,9 +142,9 @@ namespace Bpm.DynamicQL.Utils
             }
             var tableData = SplitTableAndColumnName(avgColumn, tableNames);
 
-            if (!tableNames.ContainsKey(tableData.Key))
+            if (!tableNames.ContainsKey(tableData.TableName))
             {
-                throw new UserFriendlyException("table " + tableData.Key + " not found in avg");
+                throw new UserFriendlyException("table " + tableData.TableName + " not found in avg");
             }
 
             string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
@@ -178,9 +178,9 @@ namespace Bpm.DynamicQL.Utils
             }
             var tableData = SplitTableAndColumnName(maxColumn, tableNames);
 
-            if (!tableNames.ContainsKey(tableData.Key))
+            if (!tableNames.ContainsKey(tableData.TableName))
             {
-                throw new UserFriendlyException("table " + tableData.Key + " not found in max");
+                throw new UserFriendlyException("table " + tableData.TableName + " not found in max");
             }
 
             string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
@@ -231,9 +231,9 @@ namespace Bpm.DynamicQL.Utils
             }
             var tableData = SplitTableAndColumnName(minColumn, tableNames);
 
-            if (!tableNames.ContainsKey(tableData.Key))
+            if (!tableNames.ContainsKey(tableData.TableName))
             {
-                throw new UserFriendlyException("table " + tableData.Key + " not found in min");
+                throw new UserFriendlyException("table " + tableData.TableName + " not found in min");
             }
 
             string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
@@ -336,9 +336,7 @@ namespace Bpm.DynamicQL.Utils
                 resourceKey = tableNames.First().Value;
                 tableName = tableNames.First().Key;
             }
-            resourceKey.TableName = tableName;
-            resourceKey.ColumnName = columnName;
-            return resourceKey;
+            return new ResourceKey { Key = resourceKey.Key, IsDynamic = resourceKey.IsDynamic, Id = resourceKey.Id, TableName = tableName, ColumnName = columnName };
         }
 
 

@@ -34,6 +34,11 @@ internal static class GroupBuilder
                 group.Field = group.Selector;
             }
 
+            if (string.IsNullOrEmpty(group.By))
+            {
+                group.By = group.GroupInterval;
+            }
+
             var split = group.Field.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries);
             if (split.Length >= 2)
             {

@@ -28,5 +28,14 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(1, total);
             Assert.Equal("sick", (string)documents.Single()["leave"]["reason"]);
         }
+
+        [Fact]
+        public async Task Apps_include_the_user_task_activities_of_each_aliased_app()
+        {
+            var (_, documents) = await _database.Query("apps", @"{ ""key"": ""leave l"", ""includeActivities"": true }", 1);
+
+            Assert.Equal(new[] { "holiday:2", "sick:3" },
+                documents.Select(d => $"{d["l"]["reason"]}:{d["processActivity"].Single()["id"]}").OrderBy(s => s));
+        }
     }
 }

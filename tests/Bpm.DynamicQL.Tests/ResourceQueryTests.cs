@@ -103,5 +103,72 @@ namespace Bpm.DynamicQL.Tests
             var tenant = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("tenantResources", @"{ ""key"": ""customers"" }", 1));
             Assert.Equal("You have no permission", tenant.Message);
         }
+
+        [Fact]
+        public async Task Join_type_in_capitals_keeps_its_join_keyword()
+        {
+            var (total, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers c"",
+                ""columns"": [""c.name"", ""o.total""],
+                ""joins"": [{ ""sid"": ""customers c"", ""tid"": ""orders o"", ""sf"": ""Id"", ""tf"": ""customerId"", ""type"": ""LEFT JOIN"" }]
+            }", 1);
+
+            Assert.Equal(4, total);
+            Assert.Contains(documents, d => (string)d["name"] == "Cey AS" && d["total"].Type == Newtonsoft.Json.Linq.JTokenType.Null);
+        }
+
+        [Fact]
+        public async Task Sum_accepts_the_table_alias()
+        {
+            var (_, documents) = await _database.Query("resources", @"{ ""key"": ""customers c"", ""columns"": [""sum c.amount as total""] }", 1);
+
+            Assert.Equal(100m, (decimal)documents.Single()["sum_c_total"]);
+        }
+
+        [Fact]
+        public async Task Columns_leave_the_shared_table_keys_alone()
+        {
+            var (_, documents) = await _database.Query("apps", @"{ ""key"": ""leave l"", ""columns"": [""l.reason""] }", 1);
+
+            Assert.Equal(new[] { "holiday", "sick" }, documents.Select(d => (string)d["reason"]).OrderBy(s => s));
+
+            (_, documents) = await _database.Query("tenantResources", @"{ ""key"": ""customers"", ""columns"": [""customers.name"", ""tenant.id""], ""tenantId"": 2 }");
+
+            Assert.Equal(2, (int)documents.Single()["id"]);
+        }
+
+        [Fact]
+        public async Task Host_branches_quote_an_alias_in_capitals()
+        {
+            var (_, documents) = await _database.Query("deletedResources", @"{ ""key"": ""customers C"" }");
+
+            Assert.Equal("Old Host Co", (string)documents.Single()["C"]["name"]);
+
+            (_, documents) = await _database.Query("tenantResourcesFromHost", @"{ ""key"": ""customers C"" }");
+
+            Assert.Equal("Host Co", (string)documents.Single()["C"]["name"]);
+        }
+
+        [Fact]
+        public async Task TenantResources_matches_the_key_without_its_alias()
+        {
+            var (total, documents) = await _database.Query("tenantResources", @"{ ""key"": ""customers c"", ""tenantId"": 2 }");
+
+            Assert.Equal(1, total);
+            Assert.Equal("Globex Buyer", (string)documents.Single()["c"]["name"]);
+        }
+
+        [Fact]
+        public async Task Date_group_truncates_to_the_group_interval()
+        {
+            var (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers"",
+                ""columns"": [""count""],
+                ""group"": [{ ""selector"": ""CreationTime"", ""type"": ""date"", ""groupInterval"": ""month"" }]
+            }", 1);
+
+            Assert.Equal(new[] { "2026-01:1", "2026-02:2" },
+                documents.Select(d => $"{(System.DateTime)d["CreationTime"]:yyyy-MM}:{d["count"]}").OrderBy(s => s));
+        }
     }
 }

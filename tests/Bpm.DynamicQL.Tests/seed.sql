@@ -24,7 +24,8 @@ INSERT INTO "DynamicEntity" ("Id", "TenantId", "DynamicEntityDefinitionId", "Doc
     (6, 1, 3, '{"customerId": 2, "total": 100}', '2026-03-02', 2, false),
     (7, 1, 3, '{"customerId": 3, "total": 40}', '2026-03-03', 4, false),
     (8, 1, 3, '{"customerId": 2, "total": 7}', '2026-03-04', 2, false),
-    (9, 2, 4, '{"name": "Globex Buyer", "city": "Bern"}', '2026-01-15', 3, false);
+    (9, 2, 4, '{"name": "Globex Buyer", "city": "Bern"}', '2026-01-15', 3, false),
+    (10, NULL, 1, '{"name": "Old Host Co", "city": "Oslo"}', '2026-01-06', 1, true);
 
 INSERT INTO "WorkflowAppInstance" ("Id", "TenantId", "AppCode", "Document", "CreationTime", "CreatorUserId") VALUES
     (1, 1, 'leave', '{"reason": "holiday", "days": 3, "customerId": 2}', '2026-04-01', 2),
