@@ -5,6 +5,7 @@ using Abp.Application.Services.Dto;
 using Abp.Dependency;
 using Abp.Runtime.Session;
 using Abp.Runtime.Validation.Interception;
+using Bpm.DynamicQL.Activities;
 using Bpm.DynamicQL.Apps;
 using Bpm.DynamicQL.Resources;
 using Bpm.Resource;
@@ -25,6 +26,7 @@ namespace Bpm.DynamicQL.Example
             { "tenantResources", typeof(IResourceQueryManager).GetMethod(nameof(IResourceQueryManager.TenantResources)) },
             { "tenantResourcesFromHost", typeof(IResourceQueryManager).GetMethod(nameof(IResourceQueryManager.TenantResourcesFromHost)) },
             { "apps", typeof(IAppQueryManager).GetMethod(nameof(IAppQueryManager.Apps)) },
+            { "activities", typeof(IActivityQueryManager).GetMethod(nameof(IActivityQueryManager.Activities)) },
         };
 
         public static async Task<PagedResultDto<DynamicEntityQuery>> RunAsync(IIocResolver iocResolver, string query, string json, int? tenantId)

@@ -1,0 +1,313 @@
+using Abp.Application.Services.Dto;
+using Abp.Domain.Uow;
+using Abp.EntityFrameworkCore;
+using Abp.UI;
+using Bpm.DynamicQL.InputDto;
+using Bpm.DynamicQL.QueryBuilder.Dto;
+using Bpm.DynamicQL.Utils;
+using Bpm.EntityFrameworkCore;
+using Bpm.Resource;
+using Bpm.Resources;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using Npgsql;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Bpm.DynamicQL.Activities
+{
+    public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
+    {
+        private readonly IDbContextProvider<BpmDbContext> _dbContextProvider;
+
+        private readonly IUnitOfWorkManager _unitOfWorkManager;
+
+        private readonly IResourceManager _resourceManager;
+
+        private readonly IResourceDefinitionManager _resourceDefinitionManager;
+
+        private BpmDbContext DbContext => _dbContextProvider.GetDbContext();
+
+        public ActivityQueryManager(
+            IDbContextProvider<BpmDbContext> dbContextProvider,
+            IUnitOfWorkManager unitOfWorkManager,
+            IResourceManager resourceManager,
+            IResourceDefinitionManager resourceDefinitionManager
+            )
+        {
+            _resourceManager = resourceManager;
+            _unitOfWorkManager = unitOfWorkManager;
+            _dbContextProvider = dbContextProvider;
+            _resourceDefinitionManager = resourceDefinitionManager;
+        }
+
+        public async Task<PagedResultDto<DynamicEntityQuery>> Activities(ActivityInput input)
+        {
+            return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
+            {
+                var parameters = new List<NpgsqlParameter>();
+
+                int? TenantId = _unitOfWorkManager.Current.GetTenantId();
+
+                var key = input.Key ?? "WorkflowAppInstance";
+                var appCode = CommonHelper.GetAlternateTableName(key, out string mainkeyAs);
+                var activityInstanceAs = "processActivity";
+                var processInstanceAs = "process";
+
+                var mainKey = new ResourceKey { IsDynamic = true, TableName = "WorkflowAppInstance", Key = mainkeyAs };
+                var activityInstanceAsKey = new ResourceKey { IsDynamic = false, TableName = "WorkflowActivityInstance", Key = activityInstanceAs };
+                var processInstanceAsKey = new ResourceKey { IsDynamic = false, TableName = "WorkflowProcessInstance", Key = processInstanceAs };
+
+                var tableNames = new Dictionary<string, ResourceKey>
+                {
+                    { mainkeyAs, mainKey },
+                    { activityInstanceAs, activityInstanceAsKey },
+                    { processInstanceAs, processInstanceAsKey },
+                };
+
+                var mainWhere = string.Empty;
+                var buildObject = false;
+                var jsonBuildObject = string.Empty;
+
+                if (input.Columns == null || input.Columns.Count == 0)
+                {
+                    jsonBuildObject = "jsonb_build_object(" + CommonHelper.GetJonBuildObjectActivity(activityInstanceAs) + ", " + CommonHelper.GetJonBuildObjectAppInstance(mainkeyAs);
+                    buildObject = true;
+                }
+
+                string joins = string.Empty;
+                if (input.Joins != null && input.Joins.Count > 0)
+                {
+                    tableNames = await PrepareTableNames(input.Joins, tableNames);
+
+                    foreach (ResourceJoin join in input.Joins)
+                    {
+                        var tidKeyAs = CommonHelper.GetKeyAs(join.Tid);
+                        var sidKeyAs = CommonHelper.GetKeyAs(join.Sid);
+
+                        var tidKey = tableNames[tidKeyAs];
+                        var sidKey = tableNames[sidKeyAs];
+
+                        if (buildObject)
+                        {
+                            if (tidKey.IsDynamic)
+                                jsonBuildObject += $@", '{tidKeyAs}', ""{tidKeyAs}"".""{nameof(DynamicEntityParentModel.Document)}"" || jsonb_build_object('id', ""{tidKeyAs}"".""Id"")";
+                            else
+                            {
+                                jsonBuildObject += ", " + CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
+                            }
+                        }
+
+                        var extraJoinQuery = string.Empty;
+                        if (join.Query != null && join.Query.Rules != null && join.Query.Rules.Count > 0)
+                        {
+                            StringBuilder joinQuery = FilterQueryBuilder.Convert(join.Query, tableNames, ref parameters);
+                            extraJoinQuery = $" AND ({joinQuery})";
+                        }
+
+                        if (tidKey.IsDynamic)
+                        {
+                            if (sidKey.IsDynamic)
+                            {
+                                if (sidKeyAs.Equals(mainkeyAs))
+                                    joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsAppInstance(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                else
+                                    joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            }
+                            else
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                        }
+                        else
+                        {
+                            if (sidKeyAs.Equals(mainkeyAs))
+                            {
+                                joins += AppJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceApp(TenantId, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            }
+                            else if (sidKey.IsDynamic)
+                            {
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId,
+                                    sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            }
+                            else
+                            {
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId,
+                                    tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                            }
+                        }
+                    }
+                }
+
+                joins += $@" INNER JOIN ""{activityInstanceAsKey.TableName}"" AS ""{activityInstanceAs}"" ON ""{activityInstanceAs}"".""AppInstanceId"" = ""{mainkeyAs}"".""Id"" ";
+                joins += $@" INNER JOIN ""{processInstanceAsKey.TableName}"" AS ""{processInstanceAs}"" ON ""{processInstanceAs}"".""Id"" = ""{activityInstanceAs}"".""ProcessInstanceId"" ";
+
+                string columns = string.Empty;
+
+                var aggrColumns = new Dictionary<string, string>();
+                if (!buildObject)
+                {
+                    columns = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref aggrColumns);
+                }
+
+                string groupsInSelect = string.Empty;
+                string groupQuery = string.Empty;
+                if (input.Group != null && input.Group.Count > 0)
+                {
+                    groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupQuery);
+                    if (string.IsNullOrEmpty(columns))
+                    {
+                        columns = groupsInSelect;
+                    }
+                    else
+                    {
+                        columns += "," + groupsInSelect;
+                    }
+                    buildObject = false;
+                    groupQuery = " GROUP BY " + groupQuery;
+                }
+
+                jsonBuildObject += ")";
+                var selectQuery = "SELECT ";
+                if (buildObject)
+                {
+                    selectQuery += jsonBuildObject + $" AS \"{nameof(ResourceDataModel.Document)}\" FROM ";
+                }
+                else
+                    selectQuery += $"jsonb_build_object({columns}) AS \"{nameof(ResourceDataModel.Document)}\" FROM ";
+
+                if (!TenantId.HasValue)
+                    mainWhere = $" WHERE \"{mainkeyAs}\".\"{nameof(DynamicEntityParentModel.TenantId)}\" IS NULL AND \"{mainkeyAs}\".\"IsDeleted\"=false ";
+                else
+                {
+                    mainWhere = $" WHERE \"{mainkeyAs}\".\"{nameof(DynamicEntityParentModel.TenantId)}\"=@tenantId AND \"{mainkeyAs}\".\"IsDeleted\"=false ";
+                    parameters.Add(new NpgsqlParameter("tenantId", TenantId.Value));
+                }
+                mainWhere += $" AND \"{activityInstanceAs}\".\"IsDeleted\"=false ";
+
+                if (!string.IsNullOrEmpty(input.Key))
+                {
+                    mainWhere += $" AND \"{mainkeyAs}\".\"AppCode\"=@mainAppCode";
+                    parameters.Add(new NpgsqlParameter("mainAppCode", appCode));
+                }
+
+                if (input.ActivityState.HasValue)
+                {
+                    mainWhere += $" AND \"{activityInstanceAs}\".\"ActivityState\" = @activityState";
+                    parameters.Add(new NpgsqlParameter("activityState", (int)input.ActivityState.Value));
+                }
+
+                if (input.ActivityType.HasValue)
+                {
+                    mainWhere += $" AND \"{activityInstanceAs}\".\"ActivityType\" = @activityType";
+                    parameters.Add(new NpgsqlParameter("activityType", (int)input.ActivityType.Value));
+                }
+
+                if (!string.IsNullOrEmpty(input.ActivityCode))
+                {
+                    mainWhere += $" AND \"{activityInstanceAs}\".\"ActivityCode\" = @activityCode";
+                    parameters.Add(new NpgsqlParameter("activityCode", input.ActivityCode));
+                }
+
+                if (!string.IsNullOrEmpty(input.ActivityGuid))
+                {
+                    mainWhere += $" AND \"{activityInstanceAs}\".\"ActivityGuid\" = @activityGuid";
+                    parameters.Add(new NpgsqlParameter("activityGuid", input.ActivityGuid));
+                }
+
+                if (input.ProcessState.HasValue)
+                {
+                    mainWhere += $" AND \"{processInstanceAs}\".\"ProcessState\" = @processState";
+                    parameters.Add(new NpgsqlParameter("processState", (int)input.ProcessState.Value));
+                }
+
+                if (input.ParticipantUserId.HasValue)
+                {
+                    mainWhere += $" AND \"{mainkeyAs}\".\"Id\" IN (SELECT \"AppInstanceId\" FROM \"WorkflowTasks\" WHERE \"WorkflowTasks\".\"CreatorUserId\" = @participantUserId) ";
+                    parameters.Add(new NpgsqlParameter("participantUserId", input.ParticipantUserId.Value));
+                }
+
+                if (input.AssignedToUserId.HasValue)
+                {
+                    mainWhere += $" AND @assignedToUserId = ANY(\"{activityInstanceAs}\".\"AssignedToUserIds\")";
+                    parameters.Add(new NpgsqlParameter("assignedToUserId", input.AssignedToUserId.Value));
+                }
+
+                selectQuery += $"\"{mainKey.TableName}\" AS \"{mainkeyAs}\"";
+
+                string filter = string.Empty;
+
+                if (input.Filter != null)
+                {
+                    string filterExpression = JsonConvert.SerializeObject(input.Filter);
+                    string filterQuery = FilterBuilder.Convert(filterExpression, tableNames, aggrColumns, false, mainkeyAs, ref parameters, null);
+                    if (!string.IsNullOrWhiteSpace(filterQuery))
+                    {
+                        filter = " AND (" + filterQuery + ")";
+                    }
+                }
+
+                if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
+                {
+                    StringBuilder filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
+                    filter += $" AND ({filterQuery})";
+                }
+
+                string orderBy = string.Empty;
+                if (input.Sort != null && input.Sort.Count > 0)
+                {
+                    orderBy = "ORDER BY " + string.Join(",", input.Sort.Select(sort => SortBuilder.Convert(sort, tableNames)));
+                }
+
+                var command = $"{selectQuery} {joins} {mainWhere} {filter} {groupQuery} {orderBy}";
+                Logger.Debug("activities command: " + command);
+
+                var contextQuery = DbContext.DynamicEntitiesQuery
+                    .FromSqlRaw(command, parameters.ToArray());
+
+                var resourceCount = contextQuery.Count();
+
+                var resources = await contextQuery
+                        .Skip(input.Skip.Value)
+                        .Take(input.Take.Value)
+                        .ToListAsync();
+
+                return new PagedResultDto<DynamicEntityQuery>(resourceCount, resources);
+            });
+        }
+
+        private async Task<Dictionary<string, ResourceKey>> PrepareTableNames(List<ResourceJoin> joins, Dictionary<string, ResourceKey> tableNames)
+        {
+            foreach (var join in joins)
+            {
+                var sidKey = CommonHelper.GetKey(join.Sid, out string sidKeyAs);
+                if (!tableNames.ContainsKey(sidKeyAs))
+                {
+                    await SetDefinitionId(sidKey);
+                    tableNames.Add(sidKeyAs, sidKey);
+                }
+
+                var tidKey = CommonHelper.GetKey(join.Tid, out string tidKeyAs);
+                if (!tableNames.ContainsKey(tidKeyAs))
+                {
+                    await SetDefinitionId(tidKey);
+                    tableNames.Add(tidKeyAs, tidKey);
+                }
+            }
+            return tableNames;
+        }
+
+        private async Task SetDefinitionId(ResourceKey resourceKey)
+        {
+            if (resourceKey.IsDynamic && !resourceKey.Id.HasValue)
+            {
+                var resource = await _resourceDefinitionManager.GetByKeyAsync(resourceKey.Key);
+                if (resource == null)
+                {
+                    throw new UserFriendlyException(L("ResourceNotFound{0}", resourceKey.Key));
+                }
+                resourceKey.Id = resource.Id;
+            }
+        }
+    }
+}
