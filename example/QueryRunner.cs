@@ -8,6 +8,7 @@ using Abp.Runtime.Validation.Interception;
 using Bpm.DynamicQL.Activities;
 using Bpm.DynamicQL.Apps;
 using Bpm.DynamicQL.Resources;
+using Bpm.DynamicQL.Tasks;
 using Bpm.Resource;
 using Newtonsoft.Json;
 
@@ -27,6 +28,7 @@ namespace Bpm.DynamicQL.Example
             { "tenantResourcesFromHost", typeof(IResourceQueryManager).GetMethod(nameof(IResourceQueryManager.TenantResourcesFromHost)) },
             { "apps", typeof(IAppQueryManager).GetMethod(nameof(IAppQueryManager.Apps)) },
             { "activities", typeof(IActivityQueryManager).GetMethod(nameof(IActivityQueryManager.Activities)) },
+            { "tasks", typeof(ITaskQueryManager).GetMethod(nameof(ITaskQueryManager.Tasks)) },
         };
 
         public static async Task<PagedResultDto<DynamicEntityQuery>> RunAsync(IIocResolver iocResolver, string query, string json, int? tenantId)

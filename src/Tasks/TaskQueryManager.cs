@@ -1,0 +1,304 @@
+using Abp.Application.Services.Dto;
+using Abp.Domain.Uow;
+using Abp.EntityFrameworkCore;
+using Abp.Extensions;
+using Abp.UI;
+using Bpm.DynamicQL.InputDto;
+using Bpm.DynamicQL.QueryBuilder.Dto;
+using Bpm.DynamicQL.Utils;
+using Bpm.EntityFrameworkCore;
+using Bpm.Resource;
+using Bpm.Resources;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using Npgsql;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Bpm.DynamicQL.Tasks
+{
+    public class TaskQueryManager : BpmDomainServiceBase, ITaskQueryManager
+    {
+        private readonly IDbContextProvider<BpmDbContext> _dbContextProvider;
+
+        private readonly IUnitOfWorkManager _unitOfWorkManager;
+
+        private readonly IResourceManager _resourceManager;
+
+        private readonly IResourceDefinitionManager _resourceDefinitionManager;
+
+        private BpmDbContext DbContext => _dbContextProvider.GetDbContext();
+
+        public TaskQueryManager(
+            IDbContextProvider<BpmDbContext> dbContextProvider,
+            IUnitOfWorkManager unitOfWorkManager,
+            IResourceManager resourceManager,
+            IResourceDefinitionManager resourceDefinitionManager
+            )
+        {
+            _resourceManager = resourceManager;
+            _unitOfWorkManager = unitOfWorkManager;
+            _dbContextProvider = dbContextProvider;
+            _resourceDefinitionManager = resourceDefinitionManager;
+        }
+
+        public async Task<PagedResultDto<DynamicEntityQuery>> Tasks(TaskInput input)
+        {
+            return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
+            {
+                var parameters = new List<NpgsqlParameter>();
+
+                int? TenantId = _unitOfWorkManager.Current.GetTenantId();
+
+                var appCode = input.Key.IsNullOrWhiteSpace() ? null : CommonHelper.GetAlternateTableName(input.Key, out _);
+                var mainkeyAs = "processTask";
+                var activityInstanceAs = "processActivity";
+                var processInstanceAs = "process";
+
+                var mainKey = new ResourceKey { IsDynamic = false, TableName = "WorkflowTasks", Key = mainkeyAs };
+                var activityInstanceAsKey = new ResourceKey { IsDynamic = false, TableName = "WorkflowActivityInstance", Key = activityInstanceAs };
+                var processInstanceAsKey = new ResourceKey { IsDynamic = false, TableName = "WorkflowProcessInstance", Key = processInstanceAs };
+
+                var tableNames = new Dictionary<string, ResourceKey>
+                {
+                    { mainkeyAs, mainKey },
+                    { activityInstanceAs, activityInstanceAsKey },
+                    { processInstanceAs, processInstanceAsKey },
+                };
+
+                var mainWhere = string.Empty;
+                var buildObject = false;
+                var jsonBuildObject = string.Empty;
+
+                if (input.Columns == null || input.Columns.Count == 0)
+                {
+                    jsonBuildObject = "jsonb_build_object(" + CommonHelper.GetJonBuildObjectTask(mainkeyAs, activityInstanceAs);
+                    buildObject = true;
+                }
+
+                string joins = $@" INNER JOIN ""{activityInstanceAsKey.TableName}"" AS ""{activityInstanceAs}"" ON ""{activityInstanceAs}"".""Id"" = ""{mainkeyAs}"".""ActivityInstanceId"" " +
+                    $@" INNER JOIN ""{processInstanceAsKey.TableName}"" AS ""{processInstanceAs}"" ON ""{processInstanceAs}"".""Id"" = ""{activityInstanceAs}"".""ProcessInstanceId"" " +
+                    $@" LEFT JOIN ""BpmUsers"" ON ""BpmUsers"".""Id"" = ""{mainkeyAs}"".""CreatorUserId"" " +
+                    $@" LEFT JOIN ""BpmTenants"" ON ""BpmTenants"".""Id"" = ""BpmUsers"".""TenantId"" ";
+                if (input.Joins != null && input.Joins.Count > 0)
+                {
+                    tableNames = await PrepareTableNames(input.Joins, tableNames);
+
+                    foreach (ResourceJoin join in input.Joins)
+                    {
+                        var tidKeyAs = CommonHelper.GetKeyAs(join.Tid);
+                        var sidKeyAs = CommonHelper.GetKeyAs(join.Sid);
+
+                        var tidKey = tableNames[tidKeyAs];
+                        var sidKey = tableNames[sidKeyAs];
+
+                        if (buildObject)
+                        {
+                            if (tidKey.IsDynamic)
+                                jsonBuildObject += $@", '{tidKeyAs}', ""{tidKeyAs}"".""{nameof(DynamicEntityParentModel.Document)}"" || jsonb_build_object('id', ""{tidKeyAs}"".""Id"")";
+                            else
+                            {
+                                jsonBuildObject += ", " + CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
+                            }
+                        }
+
+                        if (sidKeyAs.Equals(mainkeyAs))
+                        {
+                            if (tidKey.IsDynamic)
+                                joins += TaskJoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsProcessTask(TenantId, appCode, tidKey.Id.Value, tidKeyAs, sidKeyAs, join);
+                            else
+                                joins += TaskJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsProcessTask(TenantId, appCode, tidKey.Key, tidKeyAs, sidKeyAs, join);
+                            continue;
+                        }
+
+                        var extraJoinQuery = string.Empty;
+                        if (join.Query != null && join.Query.Rules != null && join.Query.Rules.Count > 0)
+                        {
+                            StringBuilder joinQuery = FilterQueryBuilder.Convert(join.Query, tableNames, ref parameters);
+                            extraJoinQuery = $" AND ({joinQuery})";
+                        }
+
+                        if (tidKey.IsDynamic)
+                        {
+                            if (sidKey.IsDynamic)
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsDynamic(tidKey.Id.Value, sidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                            else
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsDynamicSourceIsMapped(tidKey.Id.Value, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                        }
+                        else if (sidKey.IsDynamic)
+                        {
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId,
+                                sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                        }
+                        else
+                        {
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId,
+                                tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                        }
+                    }
+                }
+
+                string columns = string.Empty;
+
+                var aggrColumns = new Dictionary<string, string>();
+                if (!buildObject)
+                {
+                    columns = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref aggrColumns);
+                }
+
+                string groupsInSelect = string.Empty;
+                string groupQuery = string.Empty;
+                if (input.Group != null && input.Group.Count > 0)
+                {
+                    groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupQuery);
+                    if (string.IsNullOrEmpty(columns))
+                    {
+                        columns = groupsInSelect;
+                    }
+                    else
+                    {
+                        columns += "," + groupsInSelect;
+                    }
+                    buildObject = false;
+                    groupQuery = " GROUP BY " + groupQuery;
+                }
+
+                jsonBuildObject += ")";
+                var selectQuery = "SELECT ";
+                if (buildObject)
+                {
+                    selectQuery += jsonBuildObject + $" AS \"{nameof(ResourceDataModel.Document)}\" FROM ";
+                }
+                else
+                    selectQuery += $"jsonb_build_object({columns}) AS \"{nameof(ResourceDataModel.Document)}\" FROM ";
+
+                if (!TenantId.HasValue)
+                    mainWhere = $" WHERE \"{mainkeyAs}\".\"TenantId\" IS NULL AND \"{mainkeyAs}\".\"IsDeleted\"=false ";
+                else
+                {
+                    mainWhere = $" WHERE \"{mainkeyAs}\".\"TenantId\"=@tenantId AND \"{mainkeyAs}\".\"IsDeleted\"=false ";
+                    parameters.Add(new NpgsqlParameter("tenantId", TenantId.Value));
+                }
+
+                if (appCode != null)
+                {
+                    mainWhere += $" AND \"{mainkeyAs}\".\"AppCode\"=@mainAppCode";
+                    parameters.Add(new NpgsqlParameter("mainAppCode", appCode));
+                }
+
+                if (input.TaskState.HasValue)
+                {
+                    mainWhere += $" AND \"{mainkeyAs}\".\"TaskState\" = @taskState";
+                    parameters.Add(new NpgsqlParameter("taskState", (int)input.TaskState.Value));
+                }
+
+                if (!string.IsNullOrEmpty(input.ActivityGuid))
+                {
+                    mainWhere += $" AND \"{mainkeyAs}\".\"ActivityGuid\" = @activityGuid";
+                    parameters.Add(new NpgsqlParameter("activityGuid", input.ActivityGuid));
+                }
+
+                if (input.AssignedUserId.HasValue)
+                {
+                    mainWhere += $" AND \"{mainkeyAs}\".\"AssignedToUserId\" = @assignedUserId";
+                    parameters.Add(new NpgsqlParameter("assignedUserId", input.AssignedUserId.Value));
+                }
+
+                if (input.ActivityState.HasValue)
+                {
+                    mainWhere += $" AND \"{activityInstanceAs}\".\"ActivityState\" = @activityState";
+                    parameters.Add(new NpgsqlParameter("activityState", (int)input.ActivityState.Value));
+                }
+
+                if (!string.IsNullOrEmpty(input.ActivityCode))
+                {
+                    mainWhere += $" AND \"{activityInstanceAs}\".\"ActivityCode\" = @activityCode";
+                    parameters.Add(new NpgsqlParameter("activityCode", input.ActivityCode));
+                }
+
+                if (input.ProcessState.HasValue)
+                {
+                    mainWhere += $" AND \"{processInstanceAs}\".\"ProcessState\" = @processState";
+                    parameters.Add(new NpgsqlParameter("processState", (int)input.ProcessState.Value));
+                }
+
+                selectQuery += $"\"{mainKey.TableName}\" AS \"{mainkeyAs}\"";
+
+                string filter = string.Empty;
+
+                if (input.Filter != null)
+                {
+                    string filterExpression = JsonConvert.SerializeObject(input.Filter);
+                    string filterQuery = FilterBuilder.Convert(filterExpression, tableNames, aggrColumns, false, mainkeyAs, ref parameters, null);
+                    if (!string.IsNullOrWhiteSpace(filterQuery))
+                    {
+                        filter = " AND (" + filterQuery + ")";
+                    }
+                }
+
+                if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
+                {
+                    StringBuilder filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
+                    filter += $" AND ({filterQuery})";
+                }
+
+                string orderBy = string.Empty;
+                if (input.Sort != null && input.Sort.Count > 0)
+                {
+                    orderBy = "ORDER BY " + string.Join(",", input.Sort.Select(sort => SortBuilder.Convert(sort, tableNames)));
+                }
+
+                var command = $"{selectQuery} {joins} {mainWhere} {filter} {groupQuery} {orderBy}";
+                Logger.Debug("tasks command: " + command);
+
+                var contextQuery = DbContext.DynamicEntitiesQuery
+                    .FromSqlRaw(command, parameters.ToArray());
+
+                var resourceCount = contextQuery.Count();
+
+                var resources = await contextQuery
+                        .Skip(input.Skip.Value)
+                        .Take(input.Take.Value)
+                        .ToListAsync();
+
+                return new PagedResultDto<DynamicEntityQuery>(resourceCount, resources);
+            });
+        }
+
+        private async Task<Dictionary<string, ResourceKey>> PrepareTableNames(List<ResourceJoin> joins, Dictionary<string, ResourceKey> tableNames)
+        {
+            foreach (var join in joins)
+            {
+                var sidKey = CommonHelper.GetKey(join.Sid, out string sidKeyAs);
+                if (!tableNames.ContainsKey(sidKeyAs))
+                {
+                    await SetDefinitionId(sidKey);
+                    tableNames.Add(sidKeyAs, sidKey);
+                }
+
+                var tidKey = CommonHelper.GetKey(join.Tid, out string tidKeyAs);
+                if (!tableNames.ContainsKey(tidKeyAs))
+                {
+                    await SetDefinitionId(tidKey);
+                    tableNames.Add(tidKeyAs, tidKey);
+                }
+            }
+            return tableNames;
+        }
+
+        private async Task SetDefinitionId(ResourceKey resourceKey)
+        {
+            if (resourceKey.IsDynamic && !resourceKey.Id.HasValue)
+            {
+                var resource = await _resourceDefinitionManager.GetByKeyAsync(resourceKey.Key);
+                if (resource == null)
+                {
+                    throw new UserFriendlyException(L("ResourceNotFound{0}", resourceKey.Key));
+                }
+                resourceKey.Id = resource.Id;
+            }
+        }
+    }
+}
