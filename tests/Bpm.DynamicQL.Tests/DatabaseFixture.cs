@@ -22,6 +22,13 @@ namespace Bpm.DynamicQL.Tests
         public DatabaseFixture()
         {
             var server = Environment.GetEnvironmentVariable("BPM_TEST_SERVER") ?? "Host=localhost;Username=postgres;Password=postgres";
+            var database = server + ";Database=bpm_test";
+
+            // The modules start before Npgsql is first used, so that the switch they set takes effect.
+            Environment.SetEnvironmentVariable("BPM_DB", database);
+            Bootstrapper = AbpBootstrapper.Create<ExampleModule>();
+            Bootstrapper.Initialize();
+
             using (var connection = new NpgsqlConnection(server + ";Database=postgres"))
             {
                 connection.Open();
@@ -29,17 +36,12 @@ namespace Bpm.DynamicQL.Tests
                 Execute(connection, "CREATE DATABASE bpm_test");
             }
 
-            var database = server + ";Database=bpm_test";
             using (var connection = new NpgsqlConnection(database))
             {
                 connection.Open();
                 Execute(connection, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql")));
                 Execute(connection, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.sql")));
             }
-
-            Environment.SetEnvironmentVariable("BPM_DB", database);
-            Bootstrapper = AbpBootstrapper.Create<ExampleModule>();
-            Bootstrapper.Initialize();
         }
 
         /// <summary>

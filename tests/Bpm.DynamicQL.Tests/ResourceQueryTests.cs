@@ -170,5 +170,47 @@ namespace Bpm.DynamicQL.Tests
             Assert.Equal(new[] { "2026-01:1", "2026-02:2" },
                 documents.Select(d => $"{(System.DateTime)d["CreationTime"]:yyyy-MM}:{d["count"]}").OrderBy(s => s));
         }
+
+        [Fact]
+        public async Task Filters_nest_groups_filter_aggregates_and_refuse_unknown_operators()
+        {
+            var (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers"",
+                ""columns"": [""name""],
+                ""filter"": [[""name"", ""contains"", ""ee""], ""or"", [[""amount"", "">="", 30], ""and"", [""city"", ""startswith"", ""Iz""]]]
+            }", 1);
+
+            Assert.Equal(new[] { "Ann Ltd", "Bee Inc", "Cey AS" }, documents.Select(d => (string)d["name"]).OrderBy(s => s));
+
+            (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers"",
+                ""columns"": [""count""],
+                ""group"": [{ ""selector"": ""city"" }],
+                ""filter"": [[""count"", "">"", 1], ""and"", [""amount"", ""<"", 60]]
+            }", 1);
+
+            Assert.Equal("Izmir", (string)documents.Single()["city"]);
+
+            var exception = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources", @"{ ""key"": ""customers"", ""filter"": [""amount"", ""~"", 30] }", 1));
+            Assert.Equal("~ operator is not supported in filter", exception.Message);
+        }
+
+        [Fact]
+        public async Task Date_rules_compare_times_and_refuse_a_bad_date()
+        {
+            var (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers"",
+                ""columns"": [""name""],
+                ""query"": { ""glue"": ""and"", ""rules"": [{ ""field"": ""CreationTime"", ""type"": ""date"", ""condition"": { ""type"": ""between"", ""filter"": { ""start"": ""2026-01-01"", ""end"": ""2026-02-15"" } } }] }
+            }", 1);
+
+            Assert.Equal(new[] { "Ann Ltd", "Bee Inc" }, documents.Select(d => (string)d["name"]).OrderBy(s => s));
+
+            var exception = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources", @"{
+                ""key"": ""customers"",
+                ""query"": { ""glue"": ""and"", ""rules"": [{ ""field"": ""CreationTime"", ""type"": ""date"", ""condition"": { ""type"": ""greater"", ""filter"": ""soon"" } }] }
+            }", 1));
+            Assert.Equal("Incorrect date time value in CreationTime", exception.Message);
+        }
     }
 }
