@@ -52,6 +52,25 @@ namespace Bpm.DynamicQL.Tests
         }
 
         [Fact]
+        public async Task Resources_over_mapped_tables_join_documents_both_ways()
+        {
+            var (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers c"",
+                ""columns"": [""c.name"", ""u.userName""],
+                ""joins"": [{ ""sid"": ""customers c"", ""tid"": ""users u"", ""sf"": ""CreatorUserId"", ""tf"": ""Id"" }]
+            }", 1);
+
+            Assert.Equal(new[] { "Ann Ltd:ann", "Bee Inc:cem", "Cey AS:ann" }, documents.Select(d => $"{d["name"]}:{d["userName"]}").OrderBy(s => s));
+
+            (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""users u"",
+                ""joins"": [{ ""sid"": ""users u"", ""tid"": ""customers c"", ""sf"": ""Id"", ""tf"": ""CreatorUserId"" }]
+            }", 1);
+
+            Assert.Equal(new[] { "Ann Ltd:Ann", "Bee Inc:Cem", "Cey AS:Ann" }, documents.Select(d => $"{d["c"]["name"]}:{d["u"]["name"]}").OrderBy(s => s));
+        }
+
+        [Fact]
         public async Task DeletedResources_gives_only_deleted_documents()
         {
             var (total, documents) = await _database.Query("deletedResources", @"{ ""key"": ""customers"" }", 1);
