@@ -1,14 +1,12 @@
 using Abp.Application.Services.Dto;
 using Abp.Domain.Uow;
 using Abp.EntityFrameworkCore;
-using Abp.UI;
 using Bpm.DynamicQL.InputDto;
 using Bpm.DynamicQL.QueryBuilder.Dto;
 using Bpm.DynamicQL.Utils;
 using Bpm.EntityFrameworkCore;
 using Bpm.Resource;
 using Bpm.Resources;
-using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Npgsql;
 using System.Collections.Generic;
@@ -18,29 +16,16 @@ using System.Threading.Tasks;
 
 namespace Bpm.DynamicQL.Activities
 {
-    public class ActivityQueryManager : BpmDomainServiceBase, IActivityQueryManager
+    public class ActivityQueryManager : WorkflowQueryManagerBase, IActivityQueryManager
     {
-        private readonly IDbContextProvider<BpmDbContext> _dbContextProvider;
-
-        private readonly IUnitOfWorkManager _unitOfWorkManager;
-
-        private readonly IResourceManager _resourceManager;
-
-        private readonly IResourceDefinitionManager _resourceDefinitionManager;
-
-        private BpmDbContext DbContext => _dbContextProvider.GetDbContext();
-
         public ActivityQueryManager(
             IDbContextProvider<BpmDbContext> dbContextProvider,
             IUnitOfWorkManager unitOfWorkManager,
             IResourceManager resourceManager,
             IResourceDefinitionManager resourceDefinitionManager
             )
+            : base(dbContextProvider, unitOfWorkManager, resourceManager, resourceDefinitionManager)
         {
-            _resourceManager = resourceManager;
-            _unitOfWorkManager = unitOfWorkManager;
-            _dbContextProvider = dbContextProvider;
-            _resourceDefinitionManager = resourceDefinitionManager;
         }
 
         public async Task<PagedResultDto<DynamicEntityQuery>> Activities(ActivityInput input)
@@ -262,52 +247,8 @@ namespace Bpm.DynamicQL.Activities
                 var command = $"{selectQuery} {joins} {mainWhere} {filter} {groupQuery} {orderBy}";
                 Logger.Debug("activities command: " + command);
 
-                var contextQuery = DbContext.DynamicEntitiesQuery
-                    .FromSqlRaw(command, parameters.ToArray());
-
-                var resourceCount = contextQuery.Count();
-
-                var resources = await contextQuery
-                        .Skip(input.Skip.Value)
-                        .Take(input.Take.Value)
-                        .ToListAsync();
-
-                return new PagedResultDto<DynamicEntityQuery>(resourceCount, resources);
+                return await PageAsync(command, parameters, input.Skip.Value, input.Take.Value);
             });
-        }
-
-        private async Task<Dictionary<string, ResourceKey>> PrepareTableNames(List<ResourceJoin> joins, Dictionary<string, ResourceKey> tableNames)
-        {
-            foreach (var join in joins)
-            {
-                var sidKey = CommonHelper.GetKey(join.Sid, out string sidKeyAs);
-                if (!tableNames.ContainsKey(sidKeyAs))
-                {
-                    await SetDefinitionId(sidKey);
-                    tableNames.Add(sidKeyAs, sidKey);
-                }
-
-                var tidKey = CommonHelper.GetKey(join.Tid, out string tidKeyAs);
-                if (!tableNames.ContainsKey(tidKeyAs))
-                {
-                    await SetDefinitionId(tidKey);
-                    tableNames.Add(tidKeyAs, tidKey);
-                }
-            }
-            return tableNames;
-        }
-
-        private async Task SetDefinitionId(ResourceKey resourceKey)
-        {
-            if (resourceKey.IsDynamic && !resourceKey.Id.HasValue)
-            {
-                var resource = await _resourceDefinitionManager.GetByKeyAsync(resourceKey.Key);
-                if (resource == null)
-                {
-                    throw new UserFriendlyException(L("ResourceNotFound{0}", resourceKey.Key));
-                }
-                resourceKey.Id = resource.Id;
-            }
         }
     }
 }
