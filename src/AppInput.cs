@@ -38,7 +38,7 @@ namespace Bpm.DynamicQL
 
         public void Normalize()
         {
-            Columns = Columns.Select(column => column != null ? Regex.Replace(column, CommonHelper.TextNumberDotUnderline_Regex, string.Empty) : null).ToList();
+            Columns = Columns?.Select(column => column != null ? Regex.Replace(column, CommonHelper.TextNumberDotUnderline_Regex, string.Empty) : null).ToList();
 
             if (!string.IsNullOrWhiteSpace(Key))
             {

@@ -29,7 +29,7 @@ namespace Bpm.DynamicQL
             ref List<NpgsqlParameter> filterParams,
             ILogger logger = null)
         {
-            var filterCharacters = filterExpression.Where(c => c == '[' || c == ']').Select((c, i) => (c == '[') == (i % 2 == 0)).ToArray();
+            var filterCharacters = Regex.Replace(filterExpression, @"""(?:\\.|[^""\\])*""", string.Empty).Where(c => c == '[' || c == ']').Select((c, i) => (c == '[') == (i % 2 == 0)).ToArray();
             var jsonArray = (JsonConvert.DeserializeObject(filterExpression) as JArray);
 
             string filterSql = string.Empty;
@@ -58,7 +58,7 @@ namespace Bpm.DynamicQL
 
                     if (!string.IsNullOrEmpty(valuePart))
                     {
-                        valuePart = valuePart.Trim('\'');
+                        valuePart = Unquote(valuePart);
                     }
 
                     if (isAggrBuild)
@@ -76,7 +76,7 @@ namespace Bpm.DynamicQL
                         // If the valuePart is empty, get the value alone.
                         if (string.IsNullOrEmpty(valuePart))
                         {
-                            valuePart = jValue.Value.ToString();
+                            valuePart = jValue.Value?.ToString();
                         }
 
                         NpgsqlParameter filterParams1;
@@ -112,7 +112,7 @@ namespace Bpm.DynamicQL
                                 break;
 
                             default:
-                                filterParams1 = new NpgsqlParameter(parameterName, valuePart);
+                                filterParams1 = new NpgsqlParameter(parameterName, (object)valuePart ?? DBNull.Value);
                                 break;
                         }
 
@@ -209,7 +209,7 @@ namespace Bpm.DynamicQL
                         string op = GetOperandAndValue(parameterName, ((JArray)element)[1].ToString(), jValue, logger, out var valuePart);
                         if (!string.IsNullOrWhiteSpace(valuePart))
                         {
-                            valuePart = valuePart.Trim('\'');
+                            valuePart = Unquote(valuePart);
                         }
 
                         if (!aggrColumns.ContainsKey(predicate) ^ isAggrBuild)
@@ -229,7 +229,7 @@ namespace Bpm.DynamicQL
                             // If the valuePart is empty, get the value alone.
                             if (string.IsNullOrEmpty(valuePart))
                                 {
-                                    valuePart = jValue.Value.ToString();
+                                    valuePart = jValue.Value?.ToString();
                                 }
 
                                 NpgsqlParameter filterParams1;
@@ -265,7 +265,7 @@ namespace Bpm.DynamicQL
                                         break;
 
                                     default:
-                                        filterParams1 = new NpgsqlParameter(parameterName, valuePart);
+                                        filterParams1 = new NpgsqlParameter(parameterName, (object)valuePart ?? DBNull.Value);
                                         break;
                                 }
 
@@ -310,7 +310,13 @@ namespace Bpm.DynamicQL
                 }
             }
 
-            return filterSql;
+            // A glue or NOT whose condition belongs to the other build has nothing after it.
+            return Regex.Replace(filterSql, @"(\s+(and|or|NOT))+\s*$", string.Empty);
+        }
+
+        private static string Unquote(string value)
+        {
+            return value.Length > 1 && value[0] == '\'' && value[^1] == '\'' ? value[1..^1] : value;
         }
 
         private static string GetOperandAndValue(string paramName, string op, JValue value, ILogger logger, out string valuePart)
@@ -350,6 +356,11 @@ namespace Bpm.DynamicQL
                 }
             }
 
+            if (value.Type == JTokenType.Null && (op == "=" || op == "<>" || op == "!="))
+            {
+                return op == "=" ? " IS NULL" : " IS NOT NULL";
+            }
+
             switch (value.Type) {
                 case JTokenType.Integer:
                 case JTokenType.Float:
@@ -370,7 +381,7 @@ namespace Bpm.DynamicQL
                 case "contains":
                     if (!string.IsNullOrWhiteSpace(valuePart))
                     {
-                        valuePart = valuePart.Trim('\'');
+                        valuePart = Unquote(valuePart);
                     }
                     valuePart = "%" + valuePart + "%";
                     return " ILIKE @" + paramName;
@@ -378,7 +389,7 @@ namespace Bpm.DynamicQL
                 case "notcontains":
                     if (!string.IsNullOrWhiteSpace(valuePart))
                     {
-                        valuePart = valuePart.Trim('\'');
+                        valuePart = Unquote(valuePart);
                     }
                     valuePart = "%" + valuePart + "%";
                     return " NOT ILIKE @" + paramName;
@@ -386,7 +397,7 @@ namespace Bpm.DynamicQL
                 case "startswith":
                     if (!string.IsNullOrWhiteSpace(valuePart))
                     {
-                        valuePart = valuePart.Trim('\'');
+                        valuePart = Unquote(valuePart);
                     }
                     valuePart = valuePart + "%";
                     return " ILIKE @" + paramName;
@@ -394,7 +405,7 @@ namespace Bpm.DynamicQL
                 case "endswith":
                     if (!string.IsNullOrWhiteSpace(valuePart))
                     {
-                        valuePart = valuePart.Trim('\'');
+                        valuePart = Unquote(valuePart);
                     }
                     valuePart = "%" + valuePart;
                     return " ILIKE @" + paramName;

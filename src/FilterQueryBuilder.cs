@@ -5,8 +5,10 @@ using Newtonsoft.Json.Linq;
 using NpgsqlTypes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Abp.Extensions;
 using Npgsql;
 using Abp.Localization;
@@ -51,13 +53,13 @@ namespace Bpm.DynamicQL
                                 queryBuilder.Append(GetOperandNumericInclude(rule.Field, rule.Includes, tableNames));
                                 break;
                             case QueryRuleType.date:
-                                queryBuilder.Append(GetOperandDateInclude(rule.Field, rule.Includes));
+                                queryBuilder.Append(GetOperandDateInclude(rule.Field, rule.Includes, tableNames));
                                 break;
                             case QueryRuleType.timestamp:
-                                queryBuilder.Append(GetOperandTimeStampInclude(rule.Field, rule.Includes));
+                                queryBuilder.Append(GetOperandTimeStampInclude(rule.Field, rule.Includes, tableNames));
                                 break;
                             case QueryRuleType.timestamptz:
-                                queryBuilder.Append(GetOperandTimeStampTzInclude(rule.Field, rule.Includes));
+                                queryBuilder.Append(GetOperandTimeStampTzInclude(rule.Field, rule.Includes, tableNames));
                                 break;
                             default:
                                 queryBuilder.Append(GetOperandTextInclude(rule.Field, rule.Includes, tableNames));
@@ -68,7 +70,7 @@ namespace Bpm.DynamicQL
                     {
                         bool nullParam = false;
                         bool fieldParam = false;
-                        string name = rule.Field + "_param";
+                        string name = Regex.Replace(rule.Field, @"[^\w.]", "_") + "_param";
 
                         // if rule includes field param
                         if (!rule.Condition.Field.IsNullOrEmpty())
@@ -84,7 +86,7 @@ namespace Bpm.DynamicQL
                         var paramFilter = filterParams.FirstOrDefault(x => x.ParameterName.StartsWith(name));
                         if (paramFilter != null)
                         {
-                            name = rule.Field + "_param" + filterParams.Count;
+                            name = name + filterParams.Count;
                         }
                         switch (rule.Type)
                         {
@@ -118,15 +120,23 @@ namespace Bpm.DynamicQL
                                                 rule.Condition.Filter = $"%{rule.Condition.Filter}%";
                                                 break;
                                             case "notContains":
+                                            case "not contains":
                                                 rule.Condition.Filter = $"%{rule.Condition.Filter}%";
                                                 break;
                                             case "startsWith":
+                                            case "notStartsWith":
                                                 rule.Condition.Filter = $"{rule.Condition.Filter}%";
                                                 break;
                                             case "endsWith":
+                                            case "ends with":
+                                            case "notEndsWith":
+                                            case "not ends with":
                                                 rule.Condition.Filter = $"%{rule.Condition.Filter}";
                                                 break;
                                             case "beginsWith":
+                                            case "begins with":
+                                            case "notBeginsWith":
+                                            case "not begins with":
                                                 rule.Condition.Filter = $"{rule.Condition.Filter}%";
                                                 break;
                                         }
@@ -157,9 +167,9 @@ namespace Bpm.DynamicQL
                                 {
                                     if (!nullParam)
                                     {
-                                        var paramQuery = new NpgsqlParameter(name, NpgsqlDbType.Bigint)
+                                        var paramQuery = new NpgsqlParameter(name, NpgsqlDbType.Numeric)
                                         {
-                                            Value = long.Parse(rule.Condition.Filter.ToString())
+                                            Value = decimal.Parse(rule.Condition.Filter.ToString(), CultureInfo.InvariantCulture)
                                         };
                                         filterParams.Add(paramQuery);
                                     }
@@ -179,7 +189,7 @@ namespace Bpm.DynamicQL
                                     if (!success)
                                         throw new UserFriendlyException(L("IncorrectDateTimeValue", new[] { rule.Field }));
 
-                                    var paramQueryStart = new NpgsqlParameter(rule.Field + "_paramStart", NpgsqlDbType.TimestampTZ)
+                                    var paramQueryStart = new NpgsqlParameter(name + "Start", NpgsqlDbType.TimestampTZ)
                                     {
                                         Value = Abp.Timing.Clock.Normalize(clockDateStart)
                                     };
@@ -191,7 +201,7 @@ namespace Bpm.DynamicQL
                                     if (!success)
                                         throw new UserFriendlyException(L("IncorrectDateTimeValue", new[] { rule.Field }));
 
-                                    var paramQueryEnd = new NpgsqlParameter(rule.Field + "_paramEnd", NpgsqlDbType.TimestampTZ)
+                                    var paramQueryEnd = new NpgsqlParameter(name + "End", NpgsqlDbType.TimestampTZ)
                                     {
                                         Value = Abp.Timing.Clock.Normalize(clockDateEnd)
                                     };
@@ -259,7 +269,18 @@ namespace Bpm.DynamicQL
                             
                             case QueryRuleType.year:
 
-                                if (!nullParam)
+                                if (rule.Condition.Type.Equals("between") || rule.Condition.Type.Equals("not between"))
+                                {
+                                    filterParams.Add(new NpgsqlParameter(name + "Start", NpgsqlTypes.NpgsqlDbType.Integer)
+                                    {
+                                        Value = int.Parse((string)rule.Condition.Filter.start)
+                                    });
+                                    filterParams.Add(new NpgsqlParameter(name + "End", NpgsqlTypes.NpgsqlDbType.Integer)
+                                    {
+                                        Value = int.Parse((string)rule.Condition.Filter.end)
+                                    });
+                                }
+                                else if (!nullParam)
                                 {
                                     var paramQuery = new NpgsqlParameter(name, NpgsqlTypes.NpgsqlDbType.Integer)
                                     {
@@ -308,7 +329,7 @@ namespace Bpm.DynamicQL
                 tableResource = tableNames[tableName];
             }
 
-            string normalizedFilterName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFilterName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
             string includesString = "(";
             string delimiter = string.Empty;
             foreach (string include in includes)
@@ -354,7 +375,7 @@ namespace Bpm.DynamicQL
                 tableResource = tableNames[tableName];
             }
 
-            string normalizedFilterName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFilterName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
             string includesString = "(";
 
             string delimiter = string.Empty;
@@ -365,6 +386,11 @@ namespace Bpm.DynamicQL
                 inc = inc.Replace("'", "");
                 includesString = includesString + delimiter + "'" + inc + "'";
                 delimiter = ",";
+            }
+
+            if (includes.Count == 0)
+            {
+                includesString += "NULL";
             }
 
             includesString += ")";
@@ -378,11 +404,11 @@ namespace Bpm.DynamicQL
             return $"(\"{tableName}\".\"{databaseFilterName}\")::bigint IN {includesString}";
         }
 
-        private static string GetOperandDateInclude(string field, List<string> includes)
+        private static string GetOperandDateInclude(string field, List<string> includes, IDictionary<string, ResourceKey> tableNames)
         {
             string includesString = "(";
             string delimiter = string.Empty;
-            string[] nameParts = field.Split('.');
+            string[] nameParts = IncludeNameParts(field, tableNames);
 
             foreach (string include in includes)
             {
@@ -393,17 +419,22 @@ namespace Bpm.DynamicQL
                 delimiter = ",";
             }
 
+            if (includes.Count == 0)
+            {
+                includesString += "NULL";
+            }
+
             includesString += ")";
 
             return
                 $"(\"{nameParts[0]}\".\"Document\"->>'{nameParts[1]}')::date IN {includesString}";
         }
 
-        private static string GetOperandTimeStampInclude(string field, List<string> includes)
+        private static string GetOperandTimeStampInclude(string field, List<string> includes, IDictionary<string, ResourceKey> tableNames)
         {
             string includesString = "(";
             string delimiter = string.Empty;
-            string[] nameParts = field.Split('.');
+            string[] nameParts = IncludeNameParts(field, tableNames);
 
             foreach (JToken include in includes)
             {
@@ -414,17 +445,22 @@ namespace Bpm.DynamicQL
                 delimiter = ",";
             }
 
+            if (includes.Count == 0)
+            {
+                includesString += "NULL";
+            }
+
             includesString += ")";
 
             return
                 $"(\"{nameParts[0]}\".\"Document\"->>'{nameParts[1]}')::timestamp IN {includesString}";
         }
 
-        private static string GetOperandTimeStampTzInclude(string field, List<string> includes)
+        private static string GetOperandTimeStampTzInclude(string field, List<string> includes, IDictionary<string, ResourceKey> tableNames)
         {
             string includesString = "(";
             string delimiter = string.Empty;
-            string[] nameParts = field.Split('.');
+            string[] nameParts = IncludeNameParts(field, tableNames);
 
             foreach (JToken include in includes)
             {
@@ -433,6 +469,11 @@ namespace Bpm.DynamicQL
                 inc = inc.Replace("'", "");
                 includesString = includesString + delimiter + "'" + inc + "'";
                 delimiter = ",";
+            }
+
+            if (includes.Count == 0)
+            {
+                includesString += "NULL";
             }
 
             includesString += ")";
@@ -459,7 +500,7 @@ namespace Bpm.DynamicQL
                 tableResource = tableNames[tableName];
             }
 
-            string normalizedFilterName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFilterName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
 
             string modifiedFilter = "NULL";
             if (!nullParam)
@@ -513,7 +554,7 @@ namespace Bpm.DynamicQL
                         break;
 
                     default:
-                        templateExpression = $"\"{tableName}\".\"Document\"->>'{normalizedFilterName}' {conditionType} {modifiedFilter}";
+                        templateExpression = $"\"{tableName}\".\"Document\"->>'{normalizedFilterName}' {Operator(conditionType)} {modifiedFilter}";
                         break;
                 }
 
@@ -561,7 +602,7 @@ namespace Bpm.DynamicQL
                     break;
                 
                 default:
-                    templateExpression = $"\"{tableName}\".\"{databaseFilterName}\" {conditionType} {modifiedFilter}";
+                    templateExpression = $"\"{tableName}\".\"{databaseFilterName}\" {Operator(conditionType)} {modifiedFilter}";
                     break;
             }
             return templateExpression;
@@ -585,7 +626,7 @@ namespace Bpm.DynamicQL
                 tableResource = tableNames[tableName];
             }
 
-            string normalizedFilterName = NormalizeHelper.NormalizeDefaultColumnNames(currentField);
+            string normalizedFilterName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(currentField));
             var filter = fieldName;
             var tableNameCond = tableName;
             var tableResourceCond = tableResource;
@@ -609,16 +650,16 @@ namespace Bpm.DynamicQL
                 fieldNameCond = fieldNameCond.Split(' ')[0];
                 var startIndex = fieldNameCond.Length + 1;
                 var endIndex = fieldWithoutExt.Length - startIndex;
-                increment = fieldWithoutExt.Substring(startIndex, endIndex);
+                increment = Increment(fieldWithoutExt.Substring(startIndex, endIndex));
             }
             if (tableResourceCond.IsDynamic && !StaticColumns.ResourceTableColumns
                 .Contains(fieldNameCond))
             {
-                filter = $"\"{tableNameCond}\".\"Document\"->>'{fieldWithoutExt}'";
+                filter = $"\"{tableNameCond}\".\"Document\"->>'{Quote(fieldWithoutExt)}'";
             }
             else
             {
-                var fieldNameCap = char.ToUpper(fieldNameCond[0]) + fieldNameCond.Substring(1, fieldNameCond.Length - 1);
+                var fieldNameCap = Quote(char.ToUpper(fieldNameCond[0]) + fieldNameCond.Substring(1, fieldNameCond.Length - 1));
                 filter = $"\"{tableNameCond}\".\"{fieldNameCap}\" {increment}";
             }
             if (tableResource.IsDynamic && !StaticColumns.ResourceTableColumns
@@ -676,7 +717,7 @@ namespace Bpm.DynamicQL
                         break;
                     default:
                         fieldNameCond =
-                            $"\"{tableName}\".\"Document\"->>'{normalizedFilterName}' {conditionType} {filter}";
+                            $"\"{tableName}\".\"Document\"->>'{normalizedFilterName}' {Operator(conditionType)} {filter}";
                         break;
                 }
                 return fieldNameCond;
@@ -734,7 +775,7 @@ namespace Bpm.DynamicQL
                     break;
                 default:
                     fieldNameCond =
-                        $"\"{tableName}\".\"{fieldName2Cap}\" {conditionType} {filter}";
+                        $"\"{tableName}\".\"{fieldName2Cap}\" {Operator(conditionType)} {filter}";
                     break;
             }
             return fieldNameCond;
@@ -758,7 +799,7 @@ namespace Bpm.DynamicQL
                 tableResource = tableNames[tableName];
             }
 
-            string normalizedFilterName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFilterName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
             string modifiedFilter = "NULL";
             if (!nullParam)
             {
@@ -769,7 +810,7 @@ namespace Bpm.DynamicQL
             if (tableResource.IsDynamic && !StaticColumns.ResourceTableColumns
                 .Contains(normalizedFilterName))
             {
-                string[] nameParts = field.Split('.');
+                string[] nameParts = Quote(field).Split('.');
                 if (nameParts.Length > 2)
                 {
                     switch (conditionType)
@@ -809,7 +850,7 @@ namespace Bpm.DynamicQL
                             templateExpression = $"(\"{tableName}\".\"Document\"->'{normalizedFilterName}'->>'{nameParts[2]}')::numeric IS NOT {modifiedFilter}";
                             break;
                         default:
-                            templateExpression = $"(\"{tableName}\".\"Document\"->'{normalizedFilterName}'->>'{nameParts[2]}')::numeric {conditionType} {modifiedFilter}";
+                            templateExpression = $"(\"{tableName}\".\"Document\"->'{normalizedFilterName}'->>'{nameParts[2]}')::numeric {Operator(conditionType)} {modifiedFilter}";
                             break;
                     }
                     return templateExpression;
@@ -853,7 +894,7 @@ namespace Bpm.DynamicQL
                         break;
 
                     default:
-                        templateExpression = $"(\"{tableName}\".\"Document\"->>'{normalizedFilterName}')::numeric {conditionType} {modifiedFilter}";
+                        templateExpression = $"(\"{tableName}\".\"Document\"->>'{normalizedFilterName}')::numeric {Operator(conditionType)} {modifiedFilter}";
                         break;
                 }
 
@@ -899,7 +940,7 @@ namespace Bpm.DynamicQL
                     break;
                 
                 default:
-                    templateExpression = $"(\"{tableName}\".\"{databaseFilterName}\")::numeric {conditionType} {modifiedFilter}";
+                    templateExpression = $"(\"{tableName}\".\"{databaseFilterName}\")::numeric {Operator(conditionType)} {modifiedFilter}";
                     break;
             }
 
@@ -924,7 +965,7 @@ namespace Bpm.DynamicQL
                 tableResource = tableNames[tableName];
             }
 
-            string normalizedFilterName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFilterName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
             string modifiedFilter = "NULL";
             if (!nullParam)
             {
@@ -954,7 +995,7 @@ namespace Bpm.DynamicQL
                         break;
 
                     default:
-                        templateExpression = string.Empty;
+                        templateExpression = $"(\"{tableName}\".\"Document\"->>'{normalizedFilterName}')::bool {Operator(conditionType)} {modifiedFilter}";
                         break;
                 }
 
@@ -982,7 +1023,7 @@ namespace Bpm.DynamicQL
                     break;
 
                 default:
-                    templateExpression = $"(\"{tableName}\".\"{databaseFilterName}\")::bool {conditionType} {modifiedFilter}";
+                    templateExpression = $"(\"{tableName}\".\"{databaseFilterName}\")::bool {Operator(conditionType)} {modifiedFilter}";
                     break;
             }
 
@@ -1041,19 +1082,19 @@ namespace Bpm.DynamicQL
                     fieldNameCond = fieldNameCond.Split(' ')[0];
                     var startIndex = fieldNameCond.Length + 1;
                     var endIndex = fieldWithoutExt.Length - startIndex;
-                    increment = fieldWithoutExt.Substring(startIndex, endIndex);
+                    increment = Increment(fieldWithoutExt.Substring(startIndex, endIndex));
                 }
                 if (tableResourceCond.IsDynamic
                     && !StaticColumns.ResourceTableColumns.Contains(fieldNameCond))
-                    filter = $"(\"{tableNameCond}\".\"Document\"->>'{fieldWithoutExt}')::{castType}";
+                    filter = $"(\"{tableNameCond}\".\"Document\"->>'{Quote(fieldWithoutExt)}')::{castType}";
                 else
                 {
-                    var fieldNameCap = char.ToUpper(fieldNameCond[0]) + fieldNameCond.Substring(1, fieldNameCond.Length - 1);
+                    var fieldNameCap = Quote(char.ToUpper(fieldNameCond[0]) + fieldNameCond.Substring(1, fieldNameCond.Length - 1));
                     filter = $"(\"{tableNameCond}\".\"{fieldNameCap}\" {increment})::{castType}";
                 }
             }
 
-            string normalizedFieldName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFieldName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
             string templateExpression;
             if (tableResource.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(normalizedFieldName))
             {
@@ -1097,15 +1138,15 @@ namespace Bpm.DynamicQL
                         break;
                     case "between":
                         templateExpression =
-                            $"(\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType} between @{field}_paramStart AND @{field}_paramEnd";
+                            $"(\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType} between @{parameterName}Start AND @{parameterName}End";
                         break;
                     case "not between":
                         templateExpression =
-                            $"(\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType} not between @{field}_paramStart AND @{field}_paramEnd";
+                            $"(\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType} not between @{parameterName}Start AND @{parameterName}End";
                         break;
                     default:
                         templateExpression =
-                            $"(\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType} {condition.Type} {filter}";
+                            $"(\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType} {Operator(condition.Type)} {filter}";
                         break;
                 }
 
@@ -1153,15 +1194,15 @@ namespace Bpm.DynamicQL
                     break;
                 case "between":
                     templateExpression =
-                        $"\"{tableName}\".\"{normalizedFilterName}\" between @{field}_paramStart AND @{field}_paramEnd";
+                        $"\"{tableName}\".\"{normalizedFilterName}\" between @{parameterName}Start AND @{parameterName}End";
                     break;
                 case "not between":
                     templateExpression =
-                        $"\"{tableName}\".\"{normalizedFilterName}\" not between @{field}_paramStart AND @{field}_paramEnd";
+                        $"\"{tableName}\".\"{normalizedFilterName}\" not between @{parameterName}Start AND @{parameterName}End";
                     break;
                 default:
                     templateExpression =
-                        $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} {condition.Type} {filter}";
+                        $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} {Operator(condition.Type)} {filter}";
                     break;
             }
 
@@ -1211,17 +1252,17 @@ namespace Bpm.DynamicQL
                     tableResourceCond = tableNames[tableNameCond];
                 }
 
-                var conditionFieldName = NormalizeHelper.NormalizeDefaultColumnNames(anotherField);
+                var conditionFieldName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(anotherField));
                 if (tableResourceCond.IsDynamic
                     && !StaticColumns.ResourceTableColumns.Contains(conditionFieldName))
-                    filter = $"(\"{tableNameCond}\".\"Document\"->>'{conditionFieldName}')::{castType}";
+                    filter = $"EXTRACT(YEAR FROM (\"{tableNameCond}\".\"Document\"->>'{conditionFieldName}')::{castType})";
                 else
                 {
-                    filter = $"(\"{tableNameCond}\".\"{conditionFieldName}\")::{castType}";
+                    filter = $"EXTRACT(YEAR FROM (\"{tableNameCond}\".\"{char.ToUpper(conditionFieldName[0]) + conditionFieldName.Substring(1)}\")::{castType})";
                 }
             }
 
-            string normalizedFieldName = NormalizeHelper.NormalizeDefaultColumnNames(fieldName);
+            string normalizedFieldName = Quote(NormalizeHelper.NormalizeDefaultColumnNames(fieldName));
             string templateExpression;
             if (tableResource.IsDynamic && !StaticColumns.ResourceTableColumns.Contains(normalizedFieldName))
             {
@@ -1263,15 +1304,15 @@ namespace Bpm.DynamicQL
                         break;
                     case "between":
                         templateExpression =
-                            $"EXTRACT(YEAR FROM (\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType}) between @{field}_paramStart AND @{field}_paramEnd";
+                            $"EXTRACT(YEAR FROM (\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType}) between @{parameterName}Start AND @{parameterName}End";
                         break;
                     case "not between":
                         templateExpression =
-                            $"EXTRACT(YEAR FROM (\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType}) not between @{field}_paramStart AND @{field}_paramEnd";
+                            $"EXTRACT(YEAR FROM (\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType}) not between @{parameterName}Start AND @{parameterName}End";
                         break;
                     default:
                         templateExpression =
-                            $"EXTRACT(YEAR FROM (\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType}) {condition.Type} {filter}";
+                            $"EXTRACT(YEAR FROM (\"{tableName}\".\"Document\"->>'{normalizedFieldName}')::{castType}) {Operator(condition.Type)} {filter}";
                         break;
                 }
 
@@ -1282,34 +1323,34 @@ namespace Bpm.DynamicQL
             switch (condition.Type)
             {
                 case "greater":
-                    templateExpression = $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} >{filter}";
+                    templateExpression = $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) >{filter}";
                     break;
                 case "less":
-                    templateExpression = $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} < {filter}";
+                    templateExpression = $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) < {filter}";
                     break;
                 case "greaterOrEqual":
                 case "greater or equal":
-                    templateExpression = $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} >= {filter}";
+                    templateExpression = $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) >= {filter}";
                     break;
                 case "lessOrEqual":
                 case "less or equal":
-                    templateExpression = $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} <= {filter}";
+                    templateExpression = $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) <= {filter}";
                     break;
                 case "equal":
-                    templateExpression = $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} = {filter}";
+                    templateExpression = $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) = {filter}";
                     break;
                 case "notEqual":
                 case "not equal":
-                    templateExpression = $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} != {filter}";
+                    templateExpression = $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) != {filter}";
                     break;
                 case "contains":
                     templateExpression =
-                        $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} = {filter}";
+                        $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) = {filter}";
                     break;
                 case "notContains":
                 case "not contains":
                     templateExpression =
-                        $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} != {filter}";
+                        $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) != {filter}";
                     break;
                 case "is":
                     templateExpression = $"\"{tableName}\".\"{normalizedFilterName}\" IS {filter}";
@@ -1319,21 +1360,71 @@ namespace Bpm.DynamicQL
                     break;
                 case "between":
                     templateExpression =
-                        $"\"{tableName}\".\"{normalizedFilterName}\" between @{field}_paramStart AND @{field}_paramEnd";
+                        $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) between @{parameterName}Start AND @{parameterName}End";
                     break;
                 case "not between":
                     templateExpression =
-                        $"\"{tableName}\".\"{normalizedFilterName}\" not between @{field}_paramStart AND @{field}_paramEnd";
+                        $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) not between @{parameterName}Start AND @{parameterName}End";
                     break;
                 default:
                     templateExpression =
-                        $"(\"{tableName}\".\"{normalizedFilterName}\")::{castType} {condition.Type} {filter}";
+                        $"EXTRACT(YEAR FROM (\"{tableName}\".\"{normalizedFilterName}\")::{castType}) {Operator(condition.Type)} {filter}";
                     break;
             }
 
             return templateExpression;
         }
         #endregion
+
+        private static readonly string[] AllowedOperators = { "=", "<>", "!=", ">", ">=", "<", "<=", "like", "not like", "ilike", "not ilike" };
+
+        /// <summary>
+        /// A condition type that no case names is written into SQL only as a comparison operator.
+        /// </summary>
+        private static string Operator(string conditionType)
+        {
+            if (!AllowedOperators.Contains(conditionType?.ToLowerInvariant()))
+            {
+                throw new UserFriendlyException($"{conditionType} condition is not supported in query filter");
+            }
+
+            return conditionType;
+        }
+
+        /// <summary>
+        /// Doubles both quote kinds, so a name stays inside the identifier or text it is written in.
+        /// </summary>
+        private static string Quote(string name)
+        {
+            return name.Replace("\"", "\"\"").Replace("'", "''");
+        }
+
+        /// <summary>
+        /// The text after a compared field: an operator with a number, or with a quoted interval.
+        /// </summary>
+        private static string Increment(string increment)
+        {
+            if (!Regex.IsMatch(increment, @"^[-+*/] *\d+(\.\d+)?$|^[-+] *interval *'\d+ *[a-zA-Z]+'$"))
+            {
+                throw new UserFriendlyException($"{increment} is not supported in query filter");
+            }
+
+            return increment;
+        }
+
+        /// <summary>
+        /// The table and field of an include rule; a field without a table is on the main table.
+        /// </summary>
+        private static string[] IncludeNameParts(string field, IDictionary<string, ResourceKey> tableNames)
+        {
+            string[] nameParts = field.Contains('.') ? field.Split('.') : new[] { tableNames.First().Key, field };
+            if (!tableNames.ContainsKey(nameParts[0]))
+            {
+                throw new UserFriendlyException($"{nameParts[0]} table name not found in filter");
+            }
+
+            return new[] { nameParts[0], Quote(nameParts[1]) };
+        }
 
         private static string L(string name, object[] args = null)
         {

@@ -104,9 +104,8 @@ namespace Bpm.DynamicQL.InputDto
         /// </summary>
         public void Normalize()
         {
-            // Throws if Columns was set to null, since Select is called on it. Null entries are
-            // kept so the positions stay the same.
-            Columns = Columns.Select(column => column != null ? Regex.Replace(column, TextNumberDotUnderline_Regex, string.Empty) : null).ToList();
+            // A null Columns stays null. Null entries are kept so the positions stay the same.
+            Columns = Columns?.Select(column => column != null ? Regex.Replace(column, TextNumberDotUnderline_Regex, string.Empty) : null).ToList();
 
             // A whitespace-only Key is left as it is instead of being emptied.
             if (!string.IsNullOrWhiteSpace(Key))

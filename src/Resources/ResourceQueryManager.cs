@@ -868,6 +868,15 @@ namespace Bpm.DynamicQL.Resources
                     string mainWhere = String.Empty;
                     if (mainKey.IsDynamic)
                     {
+                        // The definition of the requested tenant; without one, of any tenant.
+                        using (input.TenantId.HasValue ? _unitOfWorkManager.Current.EnableFilter(AbpDataFilters.MayHaveTenant) : null)
+                        using (input.TenantId.HasValue ? _unitOfWorkManager.Current.SetTenantId(input.TenantId) : null)
+                        {
+                            var mainResource = await _resourceDefinitionManager.GetByKeyAsync(mainKey.Key) ??
+                                throw new UserFriendlyException(L("ResourceNotFound{0}", mainKey.Key));
+
+                            mainKey.Id = mainResource.Id;
+                        }
                         tableNames[mainkeyAs] = mainKey;
                     }
 
@@ -1002,11 +1011,14 @@ namespace Bpm.DynamicQL.Resources
                     }
                     else
                     {
-                        where = WhereBuilder.GetWhereQuery(TenantId, mainKey.Key, mainkeyAs);
+                        where = input.TenantId.HasValue ? WhereBuilder.GetWhereQuery(input.TenantId, mainKey.Key, mainkeyAs) : TenantWhereBuilder.GetWhereQuery(mainKey.Key, mainkeyAs);
                         selectQuery += $"\"{mainKey.Key}\" AS \"{mainkeyAs}\"";
                     }
-                    selectQuery += $"INNER JOIN \"{resourceDefKey.TableName}\" AS \"{resourceDef}\" ON \"{mainkeyAs}\".\"{AppConsts.DynamicEntityDefinitionIdField}\" = \"{resourceDef}\".\"Id\" " +
-                        $"INNER JOIN \"{tenantKey.TableName}\" AS \"{tenant}\" ON \"{resourceDef}\".\"{AppConsts.TenantIdField}\" = \"{tenant}\".\"Id\" ";
+                    // A mapped table has no definition, and carries its tenant itself.
+                    selectQuery += mainKey.IsDynamic
+                        ? $"INNER JOIN \"{resourceDefKey.TableName}\" AS \"{resourceDef}\" ON \"{mainkeyAs}\".\"{AppConsts.DynamicEntityDefinitionIdField}\" = \"{resourceDef}\".\"Id\" " +
+                        $"INNER JOIN \"{tenantKey.TableName}\" AS \"{tenant}\" ON \"{resourceDef}\".\"{AppConsts.TenantIdField}\" = \"{tenant}\".\"Id\" "
+                        : $" INNER JOIN \"{tenantKey.TableName}\" AS \"{tenant}\" ON \"{mainkeyAs}\".\"{AppConsts.TenantIdField}\" = \"{tenant}\".\"Id\" ";
 
                     string filter = string.Empty;
                     if (input.Filter != null)

@@ -12,7 +12,7 @@ namespace Bpm.DynamicQL.Utils
 {
     internal static class ColumnBuilder
     {
-        const string CountRegex = @"^count\s*(.+)?$"; //Matches Count ex: count tableName OR count()
+        const string CountRegex = @"^count(?:\s*\(\)|\s+(.+))?\s*$"; //Matches Count ex: count tableName OR count()
         const string SumRegex = @"^sum\s+(.+)$";      //sum t1.col
         const string AvgRegex = @"^avg\s+(.+)$";      //avg t1.col
         const string MaxRegex = @"^max\s+(.+)$";      //max t1.col
@@ -21,6 +21,7 @@ namespace Bpm.DynamicQL.Utils
 
         const string FunctiondRegex2 = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
         const string FunctiondRegex = @"^(.*)\sAS\s(.*)$";
+        const string AggregateCallRegex = @"^(?i:count|sum|avg|max|min)\((\*|\w+(\.\w+)?)\)$"; //the function before AS, ex: max(t1.col)
 
         /// <summary>
         /// Parse SQC select columns into SQL supported query
@@ -53,7 +54,7 @@ namespace Bpm.DynamicQL.Utils
         private static string PopulateFunctionColumn(Match functionMatch, Dictionary<string, ResourceKey> tableNames, ref Dictionary<string, string> aggrColumns)
         {
             var columnAs = functionMatch.Groups[2].Success ? functionMatch.Groups[2].Value : null;
-            if (columnAs == null)
+            if (columnAs == null || !Regex.IsMatch(functionMatch.Groups[1].Value, AggregateCallRegex))
             {
                 throw new UserFriendlyException("Please specify as in the function.");
             }

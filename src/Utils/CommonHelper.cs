@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Abp.Domain.Entities.Auditing;
 using Bpm.Common;
 using Bpm.DynamicQL.Common;
@@ -41,6 +42,8 @@ internal static class CommonHelper
             }
         }
 
+        // The alias is written into SQL names and texts, so it keeps only the characters that input normalization keeps.
+        alternate = Regex.Replace(alternate, TextNumberDotUnderline_Regex, string.Empty);
         return name;
     }
 
@@ -348,6 +351,6 @@ internal static class CommonHelper
             }
         }
 
-        return KeyAs;
+        return Regex.Replace(KeyAs, TextNumberDotUnderline_Regex, string.Empty);
     }
 }

@@ -34,13 +34,13 @@ namespace Bpm.DynamicQL.Utils
                 if (targetKey.ToUpper().Equals("ID"))
                 {
                     res.Append($@"{join.Type} ""{nameof(DynamicEntity)}"" AS ""{targetKeyAs}"" ON ")
-                        .Append($@"(""{sourceKeyAs}"".""{nameof(DynamicEntity.Document)}""->>'{sourceKey}')::{sourceType} {join.On} ""{targetKeyAs}"".""Id"" ")
+                        .Append($@"(""{sourceKeyAs}"".""Id"")::{sourceType} {join.On} ""{targetKeyAs}"".""Id"" ")
                         .Append($@"AND ""{targetKeyAs}"".""{nameof(DynamicEntity.DynamicEntityDefinitionId)}""={targetId} AND {tenantQuery} AND ""{sourceKeyAs}"".""{nameof(DynamicEntity.AppCode)}""='{safeAppCode}' ");
                 }
                 else
                 {
                     res.Append($@"{join.Type} ""{nameof(DynamicEntity)}"" AS ""{targetKeyAs}"" ON ")
-                        .Append($@"(""{sourceKeyAs}"".""{nameof(DynamicEntity.Document)}""->>'{sourceKey}')::{sourceType} {join.On} ")
+                        .Append($@"(""{sourceKeyAs}"".""Id"")::{sourceType} {join.On} ")
                         .Append($@"(""{targetKeyAs}"".""{nameof(DynamicEntity.Document)}""->>'{targetKey}')::{targetType} ")
                         .Append($@"AND ""{targetKeyAs}"".""{nameof(DynamicEntity.DynamicEntityDefinitionId)}""={targetId} AND {tenantQuery} AND ""{sourceKeyAs}"".""{nameof(DynamicEntity.AppCode)}""='{safeAppCode}' ");
                 }

@@ -45,14 +45,15 @@ namespace Bpm.DynamicQL.Utils
             res += $@"
     AND ( ""{targetKeyAs}"".""TenantId"" = ""{sourceKeyAs}"".""TenantId"" OR  ""{sourceKeyAs}"".""IsCommon"" = true OR  ""{targetKeyAs}"".""IsCommon"" = true ) 
     {extraJoinQuery}
-
-LEFT JOIN ""DynamicEntityDefinitions"" AS ""{targetKeyAs}Definition""
-    ON ""{targetKeyAs}"".""{nameof(DynamicEntity.DynamicEntityDefinitionId)}"" = ""{targetKeyAs}Definition"".""Id""
-   AND ""{targetKeyAs}Definition"".""Key"" = '{safeTargetKey}'";
+    AND ""{targetKeyAs}"".""{nameof(DynamicEntity.DynamicEntityDefinitionId)}"" IN (SELECT ""Id"" FROM ""DynamicEntityDefinitions"" WHERE ""Key"" = '{safeTargetKey}')";
 
             res += join.Type.ToUpper().Contains("LEFT")
                 ? $@" AND (""{targetKeyAs}"".""{nameof(DynamicEntity.IsDeleted)}"" = false OR ""{targetKeyAs}"" IS NULL)"
                 : $@" AND ""{targetKeyAs}"".""{nameof(DynamicEntity.IsDeleted)}"" = false ";
+
+            res += $@"
+LEFT JOIN ""DynamicEntityDefinitions"" AS ""{targetKeyAs}Definition""
+    ON ""{targetKeyAs}"".""{nameof(DynamicEntity.DynamicEntityDefinitionId)}"" = ""{targetKeyAs}Definition"".""Id""";
 
             return res;
         }

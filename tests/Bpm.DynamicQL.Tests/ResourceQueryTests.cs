@@ -35,6 +35,10 @@ namespace Bpm.DynamicQL.Tests
             (total, documents) = await _database.Query("resources", @"{ ""key"": ""customers"", ""columns"": [""count""], ""group"": [{ ""selector"": ""city"" }] }", 1);
 
             Assert.Equal(new[] { "Ankara:1", "Izmir:2" }, documents.Select(d => $"{d["city"]}:{d["count"]}").OrderBy(s => s));
+
+            (_, documents) = await _database.Query("resources", @"{ ""key"": ""customers"", ""columns"": [""count()"", ""country""], ""group"": [{ ""selector"": ""country"" }] }", 1);
+
+            Assert.Equal(3, (int)documents.Single()["count"]);
         }
 
         [Fact]
@@ -210,6 +214,19 @@ namespace Bpm.DynamicQL.Tests
 
             Assert.Equal("Izmir", (string)documents.Single()["city"]);
 
+            (_, documents) = await _database.Query("resources", @"{
+                ""key"": ""customers"",
+                ""columns"": [""count""],
+                ""group"": [{ ""selector"": ""city"" }],
+                ""filter"": [[""city"", ""="", ""Izmir""], ""and"", [[""amount"", ""<"", 60], ""and"", [""count"", "">"", 1]]]
+            }", 1);
+
+            Assert.Equal("Izmir", (string)documents.Single()["city"]);
+
+            (_, documents) = await _database.Query("resources", @"{ ""key"": ""customers"", ""columns"": [""name""], ""filter"": [""amount"", ""="", null] }");
+
+            Assert.Equal("Host Co", (string)documents.Single()["name"]);
+
             var exception = await Assert.ThrowsAsync<UserFriendlyException>(() => _database.Query("resources", @"{ ""key"": ""customers"", ""filter"": [""amount"", ""~"", 30] }", 1));
             Assert.Equal("~ operator is not supported in filter", exception.Message);
         }
@@ -230,6 +247,59 @@ namespace Bpm.DynamicQL.Tests
                 ""query"": { ""glue"": ""and"", ""rules"": [{ ""field"": ""CreationTime"", ""type"": ""date"", ""condition"": { ""type"": ""greater"", ""filter"": ""soon"" } }] }
             }", 1));
             Assert.Equal("Incorrect date time value in CreationTime", exception.Message);
+        }
+    
+        [Fact]
+        public async Task Query_rules_match_texts_numbers_dates_and_years_and_refuse_unknown_names()
+        {
+            async Task<string[]> Names(string rules)
+            {
+                var (_, documents) = await _database.Query("resources",
+                    @"{ ""key"": ""customers"", ""columns"": [""name""], ""query"": { ""glue"": ""and"", ""rules"": " + rules + " } }", 1);
+                return documents.Select(d => (string)d["name"]).OrderBy(s => s).ToArray();
+            }
+
+            Assert.Equal(new[] { "Bee Inc", "Cey AS" }, await Names(@"[{ ""field"": ""name"", ""type"": ""text"", ""condition"": { ""type"": ""notBeginsWith"", ""filter"": ""Ann"" } }]"));
+            Assert.Equal(new[] { "Ann Ltd", "Cey AS" }, await Names(@"[{ ""field"": ""amount"", ""type"": ""number"", ""condition"": { ""type"": ""greater"", ""filter"": ""25.5"" } }]"));
+            Assert.Empty(await Names(@"[{ ""field"": ""amount"", ""type"": ""number"", ""includes"": [] }]"));
+            Assert.Equal(new[] { "Bee Inc" }, await Names(@"[{ ""field"": ""since"", ""type"": ""date"", ""includes"": [""2025-05-01""] }]"));
+            Assert.Equal(new[] { "Bee Inc" }, await Names(@"[
+                { ""field"": ""CreationTime"", ""type"": ""date"", ""condition"": { ""type"": ""between"", ""filter"": { ""start"": ""2026-01-01"", ""end"": ""2026-02-15"" } } },
+                { ""field"": ""CreationTime"", ""type"": ""date"", ""condition"": { ""type"": ""between"", ""filter"": { ""start"": ""2026-02-01"", ""end"": ""2026-03-01"" } } }]"));
+            Assert.Equal(new[] { "Ann Ltd", "Bee Inc", "Cey AS" }, await Names(@"[{ ""field"": ""CreationTime"", ""type"": ""year"", ""condition"": { ""type"": ""equal"", ""filter"": ""2026"" } }]"));
+            Assert.Equal(new[] { "Bee Inc" }, await Names(@"[{ ""field"": ""since"", ""type"": ""year"", ""condition"": { ""type"": ""between"", ""filter"": { ""start"": ""2024"", ""end"": ""2025"" } } }]"));
+
+            var table = await Assert.ThrowsAsync<UserFriendlyException>(() => Names(@"[{ ""field"": ""x.since"", ""type"": ""date"", ""includes"": [""2025-05-01""] }]"));
+            Assert.Equal("x table name not found in filter", table.Message);
+
+            var condition = await Assert.ThrowsAsync<UserFriendlyException>(() => Names(@"[{ ""field"": ""amount"", ""type"": ""number"", ""condition"": { ""type"": ""~"", ""filter"": ""5"" } }]"));
+            Assert.Equal("~ condition is not supported in query filter", condition.Message);
+        }
+
+        [Fact]
+        public async Task TenantResources_join_the_requested_tenants_documents_and_mapped_tables()
+        {
+            var (_, documents) = await _database.Query("tenantResources", @"{
+                ""key"": ""customers c"",
+                ""tenantId"": 1,
+                ""columns"": [""c.name"", ""o.total""],
+                ""joins"": [{ ""sid"": ""customers c"", ""tid"": ""orders o"", ""sf"": ""Id"", ""tf"": ""customerId"" }]
+            }");
+
+            Assert.Equal(new[] { "Ann Ltd:100", "Ann Ltd:7", "Bee Inc:40" }, documents.Select(d => $"{d["name"]}:{d["total"]}").OrderBy(s => s));
+
+            (_, documents) = await _database.Query("tenantResources", @"{
+                ""key"": ""customers c"",
+                ""tenantId"": 1,
+                ""columns"": [""c.name"", ""u.userName""],
+                ""joins"": [{ ""sid"": ""customers c"", ""tid"": ""users u"", ""sf"": ""CreatorUserId"", ""tf"": ""Id"" }]
+            }");
+
+            Assert.Equal(new[] { "Ann Ltd:ann", "Bee Inc:cem", "Cey AS:ann" }, documents.Select(d => $"{d["name"]}:{d["userName"]}").OrderBy(s => s));
+
+            (_, documents) = await _database.Query("tenantResources", @"{ ""key"": ""users u"", ""tenantId"": 1 }");
+
+            Assert.Equal(new[] { "ann:acme", "cem:acme" }, documents.Select(d => $"{d["u"]["userName"]}:{d["tenant"]["tenancyName"]}").OrderBy(s => s));
         }
     }
 }

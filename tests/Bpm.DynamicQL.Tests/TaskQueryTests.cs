@@ -37,6 +37,13 @@ namespace Bpm.DynamicQL.Tests
             }", 1);
 
             Assert.Equal(new[] { "1:Ann Ltd", "2:Bee Inc" }, documents.Select(d => $"{d["processTask"]["id"]}:{d["c"]["name"]}").OrderBy(s => s));
+
+            (_, documents) = await _database.Query("tasks", @"{
+                ""key"": ""leave"",
+                ""joins"": [{ ""sid"": ""processTask"", ""tid"": ""customers c"", ""sf"": ""Id"", ""tf"": ""Id"" }]
+            }", 1);
+
+            Assert.Equal("2:Ann Ltd", documents.Select(d => $"{d["processTask"]["id"]}:{d["c"]["name"]}").Single());
         }
     }
 }

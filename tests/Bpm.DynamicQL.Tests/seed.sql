@@ -13,19 +13,22 @@ INSERT INTO "DynamicEntityDefinitions" ("Id", "Key", "TenantId") VALUES
     (1, 'customers', NULL),
     (2, 'customers', 1),
     (3, 'orders', 1),
-    (4, 'customers', 2);
+    (4, 'customers', 2),
+    (5, 'invoices', 1);
 
 INSERT INTO "DynamicEntity" ("Id", "TenantId", "DynamicEntityDefinitionId", "Document", "CreationTime", "CreatorUserId", "IsDeleted") VALUES
     (1, NULL, 1, '{"name": "Host Co", "city": "Oslo"}', '2026-01-05', 1, false),
     (2, 1, 2, '{"name": "Ann Ltd", "city": "Izmir", "amount": 50}', '2026-01-10', 2, false),
-    (3, 1, 2, '{"name": "Bee Inc", "city": "Ankara", "amount": 20}', '2026-02-10', 4, false),
+    (3, 1, 2, '{"name": "Bee Inc", "city": "Ankara", "amount": 20, "since": "2025-05-01"}', '2026-02-10', 4, false),
     (4, 1, 2, '{"name": "Cey AS", "city": "Izmir", "amount": 30}', '2026-02-20', 2, false),
     (5, 1, 2, '{"name": "Gone Co", "city": "Izmir", "amount": 1}', '2026-03-01', 2, true),
     (6, 1, 3, '{"customerId": 2, "total": 100}', '2026-03-02', 2, false),
     (7, 1, 3, '{"customerId": 3, "total": 40}', '2026-03-03', 4, false),
     (8, 1, 3, '{"customerId": 2, "total": 7}', '2026-03-04', 2, false),
     (9, 2, 4, '{"name": "Globex Buyer", "city": "Bern"}', '2026-01-15', 3, false),
-    (10, NULL, 1, '{"name": "Old Host Co", "city": "Oslo"}', '2026-01-06', 1, true);
+    (10, NULL, 1, '{"name": "Old Host Co", "city": "Oslo"}', '2026-01-06', 1, true),
+    (11, 1, 3, '{"customerId": 3, "total": 999}', '2026-03-05', 4, true),
+    (12, 1, 5, '{"customerId": 2, "total": 55}', '2026-03-06', 2, false);
 
 INSERT INTO "WorkflowAppInstance" ("Id", "TenantId", "AppCode", "Document", "CreationTime", "CreatorUserId") VALUES
     (1, 1, 'leave', '{"reason": "holiday", "days": 3, "customerId": 2}', '2026-04-01', 2),
