@@ -872,10 +872,7 @@ namespace Bpm.DynamicQL.Resources
                         using (input.TenantId.HasValue ? _unitOfWorkManager.Current.EnableFilter(AbpDataFilters.MayHaveTenant) : null)
                         using (input.TenantId.HasValue ? _unitOfWorkManager.Current.SetTenantId(input.TenantId) : null)
                         {
-                            var mainResource = await _resourceDefinitionManager.GetByKeyAsync(mainKey.Key) ??
-                                throw new UserFriendlyException(L("ResourceNotFound{0}", mainKey.Key));
-
-                            mainKey.Id = mainResource.Id;
+                            mainKey.Id = (await _resourceDefinitionManager.GetByKeyAsync(mainKey.Key))?.Id;
                         }
                         tableNames[mainkeyAs] = mainKey;
                     }
