@@ -51,10 +51,6 @@ namespace Bpm.DynamicQL.Utils
                 ? $@" AND (""{targetKeyAs}"".""{nameof(DynamicEntity.IsDeleted)}"" = false OR ""{targetKeyAs}"" IS NULL)"
                 : $@" AND ""{targetKeyAs}"".""{nameof(DynamicEntity.IsDeleted)}"" = false ";
 
-            res += $@"
-LEFT JOIN ""DynamicEntityDefinitions"" AS ""{targetKeyAs}Definition""
-    ON ""{targetKeyAs}"".""{nameof(DynamicEntity.DynamicEntityDefinitionId)}"" = ""{targetKeyAs}Definition"".""Id""";
-
             return res;
         }
 
