@@ -58,7 +58,7 @@ namespace Bpm.DynamicQL.Activities
 
                 if (input.Columns == null || input.Columns.Count == 0)
                 {
-                    jsonBuildObject = "jsonb_build_object(" + CommonHelper.GetJonBuildObjectActivity(activityInstanceAs) + ", " + CommonHelper.GetJonBuildObjectAppInstance(mainkeyAs);
+                    jsonBuildObject = "jsonb_build_object(" + CommonHelper.GetJsonBuildObjectActivity(activityInstanceAs) + ", " + CommonHelper.GetJsonBuildObjectAppInstance(mainkeyAs);
                     buildObject = true;
                 }
 
@@ -81,7 +81,7 @@ namespace Bpm.DynamicQL.Activities
                                 jsonBuildObject += $@", '{tidKeyAs}', ""{tidKeyAs}"".""{nameof(DynamicEntityParentModel.Document)}"" || jsonb_build_object('id', ""{tidKeyAs}"".""Id"")";
                             else
                             {
-                                jsonBuildObject += ", " + CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
+                                jsonBuildObject += ", " + CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
                             }
                         }
 
@@ -112,12 +112,12 @@ namespace Bpm.DynamicQL.Activities
                             }
                             else if (sidKey.IsDynamic)
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId,
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId,
                                     sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             }
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId,
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId,
                                     tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }

@@ -148,7 +148,7 @@ namespace Bpm.DynamicQL.Apps
                                 jsonBuildObject += $@", '{tidKeyAs}', ""{tidKeyAs}"".""{nameof(DynamicEntityParentModel.Document)}"" || jsonb_build_object('id', ""{tidKeyAs}"".""Id"")";
                             else
                             {
-                                jsonBuildObject += ", " + CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
+                                jsonBuildObject += ", " + CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
                             }
                         }
 
@@ -183,12 +183,12 @@ namespace Bpm.DynamicQL.Apps
                                 {
                                     Logger.Info("target is static source is dynamic.. this should print" + sidKey.Id.ToString());
 
-                                    joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId,
+                                    joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId,
                                     sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                                 }
                                 else
                                 {
-                                    joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId,
+                                    joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId,
                                     tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                                 }
                             }
@@ -227,7 +227,7 @@ namespace Bpm.DynamicQL.Apps
 
                 if (input.IncludeActivities.HasValue && input.IncludeActivities.Value)
                 {
-                    var activitySelectQuery = CommonHelper.GetJonBuildObjectActivities(activityInstanceAs, mainkeyAs);
+                    var activitySelectQuery = CommonHelper.GetJsonBuildObjectActivities(activityInstanceAs, mainkeyAs);
                     jsonBuildObject += ", " + activitySelectQuery;
                     columns += "," + activitySelectQuery;
                 }

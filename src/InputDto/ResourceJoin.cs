@@ -54,8 +54,8 @@ namespace Bpm.DynamicQL.InputDto
         {
             // Foreign keys are normalized before the null checks, so a null Tf or Sf silently
             // becomes "Id" and never throws.
-            Tf = NormilizeForeignKeys(Tf);
-            Sf = NormilizeForeignKeys(Sf);
+            Tf = NormalizeForeignKeys(Tf);
+            Sf = NormalizeForeignKeys(Sf);
             // Null is rejected but an empty string passes, and RemoveCharacters may also reduce it
             // to empty.
             if (Tid == null)
@@ -77,7 +77,7 @@ namespace Bpm.DynamicQL.InputDto
             return Regex.Replace(Value, TextNumberDotUnderline_Regex, string.Empty);
         }
 
-        private static string NormilizeForeignKeys(string Key)
+        private static string NormalizeForeignKeys(string Key)
         {
             // Null or any casing of "id" maps to "Id"; audit columns get canonical casing, and
             // everything else is only stripped.

@@ -82,7 +82,7 @@ namespace Bpm.DynamicQL.Resources
                             || jsonb_build_object('LastModificationTime', ""{mainkeyAs}"".""{AppConsts.LastModificationTimeField}"")";
                     else
                     {
-                        jsonBuildObject = CommonHelper.GetJonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
+                        jsonBuildObject = CommonHelper.GetJsonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
                     }
                     buildObject = true;
                 }
@@ -134,7 +134,7 @@ namespace Bpm.DynamicQL.Resources
                                                               'LastModificationTime', ""{tidKeyAs}"".""LastModificationTime"")";
                             else
                             {
-                                jsonBuildObject += ", " + CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
+                                jsonBuildObject += ", " + CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
                             }
                         }
 
@@ -157,13 +157,13 @@ namespace Bpm.DynamicQL.Resources
                         {
                             if (sidKey.IsDynamic)
                             {
-                                Logger.Info("We have JoinQueryBuilder_TargetIsMappedSourceIdDynamic..");
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                Logger.Info("We have JoinQueryBuilder_TargetIsMappedSourceIsDynamic..");
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                                 Logger.Info("joins" + joins);
                             }
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }
                     }
@@ -389,7 +389,7 @@ namespace Bpm.DynamicQL.Resources
                             jsonBuildObject;
                     else
                     {
-                        jsonBuildObject = CommonHelper.GetJonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
+                        jsonBuildObject = CommonHelper.GetJsonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
                     }
                     buildObject = true;
                 }
@@ -427,7 +427,7 @@ namespace Bpm.DynamicQL.Resources
                                 jsonBuildObject += $", '{tidKeyAs}', \"{tidKeyAs}\".\"{AppConsts.DynamicDocumentField}\" || jsonb_build_object('id', \"{tidKeyAs}\".\"Id\")";
                             else
                             {
-                                jsonBuildObject += $", {CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs)}";
+                                jsonBuildObject += $", {CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs)}";
                             }
                         }
 
@@ -449,10 +449,10 @@ namespace Bpm.DynamicQL.Resources
                         else
                         {
                             if (sidKey.IsDynamic)
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }
                     }
@@ -639,7 +639,7 @@ namespace Bpm.DynamicQL.Resources
                             jsonBuildObject;
                     else
                     {
-                        jsonBuildObject = CommonHelper.GetJonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
+                        jsonBuildObject = CommonHelper.GetJsonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
                     }
                     buildObject = true;
                 }
@@ -677,7 +677,7 @@ namespace Bpm.DynamicQL.Resources
                                 jsonBuildObject += $", '{tidKeyAs}', \"{tidKeyAs}\".\"{AppConsts.DynamicDocumentField}\" || jsonb_build_object('id', \"{tidKeyAs}\".\"Id\")";
                             else
                             {
-                                jsonBuildObject += $", {CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs)}";
+                                jsonBuildObject += $", {CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs)}";
                             }
                         }
 
@@ -698,10 +698,10 @@ namespace Bpm.DynamicQL.Resources
                         else
                         {
                             if (sidKey.IsDynamic)
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId, sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                             else
                             {
-                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId, tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                             }
                         }
                     }
@@ -888,12 +888,12 @@ namespace Bpm.DynamicQL.Resources
                                 $"|| jsonb_build_object('CreationTime', \"{mainkeyAs}\".\"{AppConsts.CreationTimeField}\") " +
                                 $"|| jsonb_build_object('LastModificationTime', \"{mainkeyAs}\".\"{AppConsts.LastModificationTimeField}\")" +
                                 jsonBuildObject;
-                            jsonBuildObject += $", {CommonHelper.GetJonBuildObjectTenant(tenant)}";
+                            jsonBuildObject += $", {CommonHelper.GetJsonBuildObjectTenant(tenant)}";
                         }
                         else
                         {
-                            jsonBuildObject = CommonHelper.GetJonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
-                            jsonBuildObject += $", {CommonHelper.GetJonBuildObjectTenant(tenant)}";
+                            jsonBuildObject = CommonHelper.GetJsonBuildObject(mainKey.Key, mainkeyAs) + jsonBuildObject;
+                            jsonBuildObject += $", {CommonHelper.GetJsonBuildObjectTenant(tenant)}";
                         }
 
                         buildObject = true;
@@ -917,7 +917,7 @@ namespace Bpm.DynamicQL.Resources
                                     jsonBuildObject += $", '{tidKeyAs}', \"{tidKeyAs}\".\"{AppConsts.DynamicDocumentField}\" || jsonb_build_object('id', \"{tidKeyAs}\".\"Id\")";
                                 else
                                 {
-                                    jsonBuildObject += $", {CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs)}";
+                                    jsonBuildObject += $", {CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs)}";
                                 }
                             }
 
@@ -938,10 +938,10 @@ namespace Bpm.DynamicQL.Resources
                             else
                             {
                                 if (sidKey.IsDynamic)
-                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
+                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                                 else
                                 {
-                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
+                                    joins += TenantJoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                                 }
                             }
                         }

@@ -59,7 +59,7 @@ namespace Bpm.DynamicQL.Tasks
 
                 if (input.Columns == null || input.Columns.Count == 0)
                 {
-                    jsonBuildObject = "jsonb_build_object(" + CommonHelper.GetJonBuildObjectTask(mainkeyAs, activityInstanceAs);
+                    jsonBuildObject = "jsonb_build_object(" + CommonHelper.GetJsonBuildObjectTask(mainkeyAs, activityInstanceAs);
                     buildObject = true;
                 }
 
@@ -85,7 +85,7 @@ namespace Bpm.DynamicQL.Tasks
                                 jsonBuildObject += $@", '{tidKeyAs}', ""{tidKeyAs}"".""{nameof(DynamicEntityParentModel.Document)}"" || jsonb_build_object('id', ""{tidKeyAs}"".""Id"")";
                             else
                             {
-                                jsonBuildObject += ", " + CommonHelper.GetJonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
+                                jsonBuildObject += ", " + CommonHelper.GetJsonBuildObjectInsideJoin(tidKey.Key, tidKeyAs);
                             }
                         }
 
@@ -114,12 +114,12 @@ namespace Bpm.DynamicQL.Tasks
                         }
                         else if (sidKey.IsDynamic)
                         {
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdDynamic(TenantId,
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsDynamic(TenantId,
                                 sidKey.Id.Value, tidKey.Key, tidKeyAs, sidKeyAs, join, extraJoinQuery);
                         }
                         else
                         {
-                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIdMapped(TenantId,
+                            joins += JoinQueryBuilder.JoinQueryBuilder_TargetIsMappedSourceIsMapped(TenantId,
                                 tidKey.Key, tidKeyAs, sidKey.Key, sidKeyAs, join, extraJoinQuery);
                         }
                     }

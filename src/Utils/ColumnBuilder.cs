@@ -19,8 +19,8 @@ namespace Bpm.DynamicQL.Utils
         const string MinRegex = @"^min\s+(.+)$";      //min t1.col
 
 
-        const string FunctiondRegex2 = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
-        const string FunctiondRegex = @"^(.*)\sAS\s(.*)$";
+        const string FunctionRegex2 = @"\b(\w+)\([^)]*\)\s+AS\s+(\w+)";
+        const string FunctionRegex = @"^(.*)\sAS\s(.*)$";
         const string AggregateCallRegex = @"^(?i:count|sum|avg|max|min)\((\*|\w+(\.\w+)?)\)$"; //the function before AS, ex: max(t1.col)
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Bpm.DynamicQL.Utils
                                  Regex.IsMatch(column, AvgRegex) ? PopulateAvgColumn(Regex.Match(column, AvgRegex), tableNames, ref aggrColumns) :
                                  Regex.IsMatch(column, MaxRegex) ? PopulateMaxColumn(Regex.Match(column, MaxRegex), tableNames, ref aggrColumns) :
                                  Regex.IsMatch(column, MinRegex) ? PopulateMinColumn(Regex.Match(column, MinRegex), tableNames, ref aggrColumns) :
-                                 Regex.IsMatch(column, FunctiondRegex) ? PopulateFunctionColumn(Regex.Match(column, FunctiondRegex), tableNames, ref aggrColumns) :
+                                 Regex.IsMatch(column, FunctionRegex) ? PopulateFunctionColumn(Regex.Match(column, FunctionRegex), tableNames, ref aggrColumns) :
                                  PopulateCommonColumn(column, tableNames);
 
             }
@@ -116,12 +116,12 @@ namespace Bpm.DynamicQL.Utils
             string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
 
 
-            var aggrColumAs = "sum_" + tableData.TableName + "_" + dataTypeJson;
+            var aggrColumnAs = "sum_" + tableData.TableName + "_" + dataTypeJson;
 
             var aggrColumn = $"SUM((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::numeric)";
-            aggrColumns.TryAdd(aggrColumAs, aggrColumn);
+            aggrColumns.TryAdd(aggrColumnAs, aggrColumn);
 
-            return $" '{EscapeLiteral(aggrColumAs)}', {aggrColumn} ";
+            return $" '{EscapeLiteral(aggrColumnAs)}', {aggrColumn} ";
         }
 
         /// <summary>
@@ -150,12 +150,12 @@ namespace Bpm.DynamicQL.Utils
 
             string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
 
-            var aggrColumAs = "avg_" + tableData.TableName + "_" + dataTypeJson;
+            var aggrColumnAs = "avg_" + tableData.TableName + "_" + dataTypeJson;
 
             var aggrColumn = $"AVG((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::numeric)";
-            aggrColumns.TryAdd(aggrColumAs, aggrColumn);
+            aggrColumns.TryAdd(aggrColumnAs, aggrColumn);
 
-            return $" '{EscapeLiteral(aggrColumAs)}', {aggrColumn} ";
+            return $" '{EscapeLiteral(aggrColumnAs)}', {aggrColumn} ";
         }
 
         /// <summary>
@@ -192,23 +192,23 @@ namespace Bpm.DynamicQL.Utils
             }
             else if (dataTypeJson.ToLower().Equals("datetime"))
             {
-                var aggrColumAsDate = "max_" + tableData.TableName + "_" + alternateColumnName;
+                var aggrColumnAsDate = "max_" + tableData.TableName + "_" + alternateColumnName;
 
                 //Aggregation on DateTime expect standard columns require conversion from string to timestamp with timezone 
                 //groupBy expect Document json due to the way it sorts.
-                var aggrColumDate = !StaticColumns.ResourceTableColumns.Contains(alternateColumnName) ?
+                var aggrColumnDate = !StaticColumns.ResourceTableColumns.Contains(alternateColumnName) ?
                                     $"MAX(to_char((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::timestamp,'yyyy-MM-dd HH:mm:sszzz'))" :
                                     $"MAX(\"{tableData.TableName}\".\"{alternateColumnName}\")";
-                aggrColumns.TryAdd(aggrColumAsDate, aggrColumDate);
-                return $" '{EscapeLiteral(aggrColumAsDate)}', {aggrColumDate} ";
+                aggrColumns.TryAdd(aggrColumnAsDate, aggrColumnDate);
+                return $" '{EscapeLiteral(aggrColumnAsDate)}', {aggrColumnDate} ";
             }
 
-            var aggrColumAs = "max_" + tableData.TableName + "_" + dataTypeJson;
+            var aggrColumnAs = "max_" + tableData.TableName + "_" + dataTypeJson;
 
             var aggrColumn = $"MAX((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::{dataTypeCast})";
-            aggrColumns.TryAdd(aggrColumAs, aggrColumn);
+            aggrColumns.TryAdd(aggrColumnAs, aggrColumn);
 
-            return $" '{EscapeLiteral(aggrColumAs)}', {aggrColumn} ";
+            return $" '{EscapeLiteral(aggrColumnAs)}', {aggrColumn} ";
         }
 
         /// <summary>
@@ -246,23 +246,23 @@ namespace Bpm.DynamicQL.Utils
             }
             else if (dataTypeJson.ToLower().Equals("datetime"))
             {
-                var aggrColumAsDate = "min_" + tableData.TableName + "_" + alternateColumnName;
+                var aggrColumnAsDate = "min_" + tableData.TableName + "_" + alternateColumnName;
 
                 //Aggregation on DateTime expect standard columns require conversion from string to timestamp with timezone 
                 //groupBy expect Document json due to the way it sorts.
-                var aggrColumDate = !StaticColumns.ResourceTableColumns.Contains(alternateColumnName) ?
+                var aggrColumnDate = !StaticColumns.ResourceTableColumns.Contains(alternateColumnName) ?
                                     $"MIN(to_char((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::timestamp,'yyyy-MM-dd HH:mm:sszzz'))" :
                                     $"MIN(\"{tableData.TableName}\".\"{alternateColumnName}\")";
-                aggrColumns.TryAdd(aggrColumAsDate, aggrColumDate);
-                return $" '{EscapeLiteral(aggrColumAsDate)}', {aggrColumDate} ";
+                aggrColumns.TryAdd(aggrColumnAsDate, aggrColumnDate);
+                return $" '{EscapeLiteral(aggrColumnAsDate)}', {aggrColumnDate} ";
             }
 
-            var aggrColumAs = "min_" + tableData.TableName + "_" + dataTypeJson;
+            var aggrColumnAs = "min_" + tableData.TableName + "_" + dataTypeJson;
 
             var aggrColumn = $"MIN((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::{dataTypeCast})";
-            aggrColumns.TryAdd(aggrColumAs, aggrColumn);
+            aggrColumns.TryAdd(aggrColumnAs, aggrColumn);
 
-            return $" '{EscapeLiteral(aggrColumAs)}', {aggrColumn} ";
+            return $" '{EscapeLiteral(aggrColumnAs)}', {aggrColumn} ";
         }
 
         /// <summary>

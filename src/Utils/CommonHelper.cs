@@ -144,16 +144,16 @@ internal static class CommonHelper
         };
     }
 
-    internal static string GetJonBuildObject(string Key, string KeyAs)
+    internal static string GetJsonBuildObject(string Key, string KeyAs)
     {
         var li = Key switch
         {
             "BpmUsers" => GetJsonBuildObjectUser(KeyAs),
             "BpmOrganizationUnits" => GetJsonBuildObjectOrganizationUnits(KeyAs),
-            "BpmRoles" => GetJonBuildObjectRoles(KeyAs),
-            "BpmUserRoles" => GetJonBuildObjectUserRoles(KeyAs),
-            "BpmUserOrganizationUnits" => GetJonBuildObjectUserOrganizationUnits(KeyAs),
-            "BpmOrganizationUnitRoles" => GetJonBuildObjectOrganizationUnitRoles(KeyAs),
+            "BpmRoles" => GetJsonBuildObjectRoles(KeyAs),
+            "BpmUserRoles" => GetJsonBuildObjectUserRoles(KeyAs),
+            "BpmUserOrganizationUnits" => GetJsonBuildObjectUserOrganizationUnits(KeyAs),
+            "BpmOrganizationUnitRoles" => GetJsonBuildObjectOrganizationUnitRoles(KeyAs),
             "AppBinaryObjects" => "",
             "BpmWorkflowTasks" => "",
             _ => string.Empty,
@@ -162,27 +162,27 @@ internal static class CommonHelper
         return li;
     }
 
-    internal static string GetJonBuildObjectOrganizationUnitRoles(string KeyAs)
+    internal static string GetJsonBuildObjectOrganizationUnitRoles(string KeyAs)
     {
         return $"jsonb_build_object('{KeyAs}', jsonb_build_object('id',\"{KeyAs}\".\"Id\"," +
             $"'tenantId',\"{KeyAs}\".\"TenantId\",'roleId', \"{KeyAs}\".\"RoleId\"," +
             $"'organizationUnitId', \"{KeyAs}\".\"OrganizationUnitId\")";
     }
 
-    internal static string GetJonBuildObjectUserOrganizationUnits(string KeyAs)
+    internal static string GetJsonBuildObjectUserOrganizationUnits(string KeyAs)
     {
         return $"jsonb_build_object('{KeyAs}', jsonb_build_object('id',\"{KeyAs}\".\"Id\"," +
             $"'tenantId',\"{KeyAs}\".\"TenantId\",'userId', \"{KeyAs}\".\"UserId\"," +
             $"'organizationUnitId', \"{KeyAs}\".\"OrganizationUnitId\")";
     }
 
-    internal static string GetJonBuildObjectUserRoles(string KeyAs)
+    internal static string GetJsonBuildObjectUserRoles(string KeyAs)
     {
         return $"jsonb_build_object('{KeyAs}', jsonb_build_object('id',\"{KeyAs}\".\"Id\"," +
             $"'tenantId',\"{KeyAs}\".\"TenantId\",'userId', \"{KeyAs}\".\"UserId\",'roleId', \"{KeyAs}\".\"RoleId\")";
     }
 
-    internal static string GetJonBuildObjectRoles(string KeyAs)
+    internal static string GetJsonBuildObjectRoles(string KeyAs)
     {
         return $"jsonb_build_object('{KeyAs}', jsonb_build_object('id',\"{KeyAs}\".\"Id\"," +
             $"'tenantId',\"{KeyAs}\".\"TenantId\",'name', \"{KeyAs}\".\"Name\",'displayName', \"{KeyAs}\".\"DisplayName\", " +
@@ -204,7 +204,7 @@ internal static class CommonHelper
            $"'parentId',\"{KeyAs}\".\"ParentId\",'displayName', \"{KeyAs}\".\"DisplayName\",'code', \"{KeyAs}\".\"Code\")";
     }
 
-    internal static string GetJonBuildObjectInsideJoin(string Key, string KeyAs)
+    internal static string GetJsonBuildObjectInsideJoin(string Key, string KeyAs)
     {
         var condition = Key switch
         {
@@ -223,7 +223,7 @@ internal static class CommonHelper
         return condition;
     }
 
-    internal static string GetJonBuildObjectAppInstance(string tableAlternate)
+    internal static string GetJsonBuildObjectAppInstance(string tableAlternate)
     {
         string appAs = "processApp";
         return $" '{appAs}', jsonb_build_object('id',\"{tableAlternate}\".\"Id\"," +
@@ -237,7 +237,7 @@ internal static class CommonHelper
             $"'lastModifierUserId', \"{tableAlternate}\".\"{nameof(FullAuditedEntity.LastModifierUserId)}\")";
     }
 
-    internal static string GetJonBuildObjectTask(string tableAlternate, string activityInstanceAs)
+    internal static string GetJsonBuildObjectTask(string tableAlternate, string activityInstanceAs)
     {
         return $" '{tableAlternate}', jsonb_build_object('id',\"{tableAlternate}\".\"Id\"," +
             $"'appName',\"{tableAlternate}\".\"AppName\"," +
@@ -263,7 +263,7 @@ internal static class CommonHelper
             $"'lastModifierUserId', \"{tableAlternate}\".\"{nameof(FullAuditedEntity.LastModifierUserId)}\")";
     }
 
-    internal static string GetJonBuildObjectActivity(string tableAlternate)
+    internal static string GetJsonBuildObjectActivity(string tableAlternate)
     {
         return $" '{tableAlternate}', jsonb_build_object('id',\"{tableAlternate}\".\"Id\"," +
             $"'tenantId',\"{tableAlternate}\".\"TenantId\"," +
@@ -295,7 +295,7 @@ internal static class CommonHelper
             $"'lastModifierUserId', \"{tableAlternate}\".\"{nameof(FullAuditedEntity.LastModifierUserId)}\")";
     }
 
-    internal static string GetJonBuildObjectActivities(string tableAlternate, string appInstanceAs)
+    internal static string GetJsonBuildObjectActivities(string tableAlternate, string appInstanceAs)
     {
         return $" '{tableAlternate}',( SELECT  jsonb_agg(jsonb_build_object('id',\"{tableAlternate}\".\"Id\"," +
              $"'tenantId',\"{tableAlternate}\".\"TenantId\"," +
@@ -328,7 +328,7 @@ internal static class CommonHelper
             $"FROM \"WorkflowActivityInstance\" AS \"{tableAlternate}\" WHERE \"{tableAlternate}\".\"AppInstanceId\" = \"{appInstanceAs}\".\"Id\" AND \"{tableAlternate}\".\"ActivityType\" = 4 )";
     }
 
-    internal static string GetJonBuildObjectTenant(string tableAlternate)
+    internal static string GetJsonBuildObjectTenant(string tableAlternate)
     {
         return $" '{tableAlternate}', jsonb_build_object('id',\"{tableAlternate}\".\"Id\"," +
             $"'name',\"{tableAlternate}\".\"Name\"," +

@@ -114,7 +114,7 @@ namespace Bpm.DynamicQL.Utils
 
         }
 
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdDynamic(int? tenantId,
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsDynamic(int? tenantId,
             int sourceId,
             string targetKey,
             string targetKeyAs,
@@ -135,7 +135,7 @@ namespace Bpm.DynamicQL.Utils
 
         }
 
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdMapped(int? tenantId,
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsMapped(int? tenantId,
             string targetKey,
             string targetKeyAs,
             string sourceKey,

@@ -115,7 +115,7 @@ namespace Bpm.DynamicQL.Utils
             return res;
         }
 
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdDynamic(int sourceId ,
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsDynamic(int sourceId ,
             string targetKey ,
             string targetKeyAs ,
             string sourceKeyAs ,
@@ -135,7 +135,7 @@ namespace Bpm.DynamicQL.Utils
 
         }
 
-        internal static string JoinQueryBuilder_TargetIsMappedSourceIdMapped(
+        internal static string JoinQueryBuilder_TargetIsMappedSourceIsMapped(
             string targetKey ,
             string targetKeyAs,
             string sourceKey,
