@@ -79,11 +79,11 @@ namespace Bpm.DynamicQL
                             valuePart = jValue.Value?.ToString();
                         }
 
-                        NpgsqlParameter filterParams1;
+                        NpgsqlParameter filterParam;
                         switch (jValue.Type)
                         {
                             case JTokenType.Integer:
-                                filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Bigint)
+                                filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Bigint)
                                 {
                                     Value = long.Parse(valuePart)
                                 };
@@ -91,28 +91,28 @@ namespace Bpm.DynamicQL
                                 break;
 
                             case JTokenType.Float:
-                                filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Numeric)
+                                filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Numeric)
                                 {
                                     Value = decimal.Parse(valuePart)
                                 };
                                 break;
 
                             case JTokenType.Date:
-                                filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Date)
+                                filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Date)
                                 {
                                     Value = DateTime.Parse(valuePart)
                                 };
                                 break;
 
                             case JTokenType.Boolean:
-                                filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Boolean)
+                                filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Boolean)
                                 {
                                     Value = bool.Parse(valuePart)
                                 };
                                 break;
 
                             default:
-                                filterParams1 = new NpgsqlParameter(parameterName, (object)valuePart ?? DBNull.Value);
+                                filterParam = new NpgsqlParameter(parameterName, (object)valuePart ?? DBNull.Value);
                                 break;
                         }
 
@@ -150,7 +150,7 @@ namespace Bpm.DynamicQL
                             }
                         }
 
-                        filterParams.Add(filterParams1);
+                        filterParams.Add(filterParam);
                     }
                 }
             }
@@ -232,11 +232,11 @@ namespace Bpm.DynamicQL
                                     valuePart = jValue.Value?.ToString();
                                 }
 
-                                NpgsqlParameter filterParams1;
+                                NpgsqlParameter filterParam;
                                 switch (jValue.Type)
                                 {
                                     case JTokenType.Integer:
-                                        filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Bigint)
+                                        filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Bigint)
                                         {
                                             Value = long.Parse(valuePart)
                                         };
@@ -244,28 +244,28 @@ namespace Bpm.DynamicQL
                                         break;
 
                                     case JTokenType.Float:
-                                        filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Numeric)
+                                        filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Numeric)
                                         {
                                             Value = decimal.Parse(valuePart)
                                         };
                                         break;
 
                                     case JTokenType.Date:
-                                        filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Date)
+                                        filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Date)
                                         {
                                             Value = DateTime.Parse(valuePart)
                                         };
                                         break;
 
                                     case JTokenType.Boolean:
-                                        filterParams1 = new NpgsqlParameter(parameterName, NpgsqlDbType.Boolean)
+                                        filterParam = new NpgsqlParameter(parameterName, NpgsqlDbType.Boolean)
                                         {
                                             Value = bool.Parse(valuePart)
                                         };
                                         break;
 
                                     default:
-                                        filterParams1 = new NpgsqlParameter(parameterName, (object)valuePart ?? DBNull.Value);
+                                        filterParam = new NpgsqlParameter(parameterName, (object)valuePart ?? DBNull.Value);
                                         break;
                                 }
 
@@ -303,7 +303,7 @@ namespace Bpm.DynamicQL
                                     }
                                 }
 
-                            filterParams.Add(filterParams1);
+                            filterParams.Add(filterParam);
                         }
                     }
                     }

@@ -286,14 +286,14 @@ namespace Bpm.DynamicQL.Apps
                 {
                     bool first = true;
 
-                    foreach (var sortString in input.Sort)
+                    foreach (var sort in input.Sort)
                     {
                         if (first)
                             orderBy = "ORDER BY ";
                         else
                             orderBy += ",";
 
-                        orderBy += SortBuilder.Convert(sortString, tableNames);
+                        orderBy += SortBuilder.Convert(sort, tableNames);
                         first = false;
                     }
                 }

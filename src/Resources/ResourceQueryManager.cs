@@ -243,8 +243,8 @@ namespace Bpm.DynamicQL.Resources
 
                     if (filterQuery.EndsWith(" and") || filterQuery.EndsWith(" or"))
                     {
-                        var xl = filterQuery.EndsWith("or") ? 2 : 3;
-                        filterQuery = filterQuery[0..^xl];
+                        var glueLength = filterQuery.EndsWith("or") ? 2 : 3;
+                        filterQuery = filterQuery[0..^glueLength];
                     }
 
                     if (!string.IsNullOrWhiteSpace(filterQuery))
@@ -259,8 +259,8 @@ namespace Bpm.DynamicQL.Resources
 
                         if (havingFilter.EndsWith(" and") || havingFilter.EndsWith(" or"))
                         {
-                            var xl = havingFilter.EndsWith("or") ? 2 : 3;
-                            havingFilter = havingFilter[0..^xl];
+                            var glueLength = havingFilter.EndsWith("or") ? 2 : 3;
+                            havingFilter = havingFilter[0..^glueLength];
                         }
                     }
                 }
@@ -275,19 +275,19 @@ namespace Bpm.DynamicQL.Resources
                 if (input.Sort != null && input.Sort.Count > 0)
                 {
                     StringBuilder orderByBuilder = new StringBuilder(orderBy);
-                    foreach (SortDto sortString in input.Sort)
+                    foreach (SortDto sort in input.Sort)
                     {
-                        if (String.IsNullOrEmpty(groupQuery) || GroupBuilder.IsSortColumnInGroup(sortString.Selector, input.Group))
+                        if (String.IsNullOrEmpty(groupQuery) || GroupBuilder.IsSortColumnInGroup(sort.Selector, input.Group))
                         {
                             if (orderByBuilder.Length > 0)
                             {
                                 orderByBuilder.Append(',');
                             }
-                            orderByBuilder.Append(SortBuilder.Convert(sortString, tableNames));
+                            orderByBuilder.Append(SortBuilder.Convert(sort, tableNames));
                         }
-                        else if (sortString.Selector == "count")
+                        else if (sort.Selector == "count")
                         {
-                            if (sortString.Desc)
+                            if (sort.Desc)
                             {
                                 orderByBuilder.Append(" count(*) DESC");
                             }
@@ -555,15 +555,15 @@ namespace Bpm.DynamicQL.Resources
                 if (input.Sort != null && input.Sort.Count > 0)
                 {
                     StringBuilder orderByBuilder = new StringBuilder(orderBy);
-                    foreach (var sortString in input.Sort)
+                    foreach (var sort in input.Sort)
                     {
-                        if (String.IsNullOrEmpty(groupQuery) || input.Group.Any(group => group.Field.Equals(sortString.Selector)))
+                        if (String.IsNullOrEmpty(groupQuery) || input.Group.Any(group => group.Field.Equals(sort.Selector)))
                         {
                             if (orderByBuilder.Length > 0)
                             {
                                 orderByBuilder.Append(",");
                             }
-                            orderByBuilder.Append(SortBuilder.Convert(sortString, tableNames));
+                            orderByBuilder.Append(SortBuilder.Convert(sort, tableNames));
                         }
                     }
 
@@ -790,19 +790,19 @@ namespace Bpm.DynamicQL.Resources
                 if (input.Sort != null && input.Sort.Count > 0)
                 {
                     StringBuilder orderByBuilder = new StringBuilder(orderBy);
-                    foreach (var sortString in input.Sort)
+                    foreach (var sort in input.Sort)
                     {
-                        if (String.IsNullOrEmpty(groupQuery) || input.Group.Any(group => group.Field.Equals(sortString.Selector)))
+                        if (String.IsNullOrEmpty(groupQuery) || input.Group.Any(group => group.Field.Equals(sort.Selector)))
                         {
                             if (orderByBuilder.Length > 0)
                             {
                                 orderByBuilder.Append(',');
                             }
-                            orderByBuilder.Append(SortBuilder.Convert(sortString, tableNames));
+                            orderByBuilder.Append(SortBuilder.Convert(sort, tableNames));
                         }
-                        else if (sortString.Selector == "count")
+                        else if (sort.Selector == "count")
                         {
-                            if (sortString.Desc)
+                            if (sort.Desc)
                             {
                                 orderByBuilder.Append(" count(*) DESC");
                             }
@@ -1038,15 +1038,15 @@ namespace Bpm.DynamicQL.Resources
                     if (input.Sort != null && input.Sort.Count > 0)
                     {
                         StringBuilder orderByBuilder = new StringBuilder(orderBy);
-                        foreach (var sortString in input.Sort)
+                        foreach (var sort in input.Sort)
                         {
-                            if (String.IsNullOrEmpty(groupQuery) || input.Group.Any(group => group.Field.Equals(sortString.Selector)))
+                            if (String.IsNullOrEmpty(groupQuery) || input.Group.Any(group => group.Field.Equals(sort.Selector)))
                             {
                                 if (orderByBuilder.Length > 0)
                                 {
                                     orderByBuilder.Append(",");
                                 }
-                                orderByBuilder.Append(SortBuilder.Convert(sortString, tableNames));
+                                orderByBuilder.Append(SortBuilder.Convert(sort, tableNames));
                             }
                         }
 

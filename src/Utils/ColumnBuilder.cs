@@ -113,10 +113,10 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("table " + tableData.TableName + " not found in sum");
             }
 
-            string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
+            string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var columnAlias);
 
 
-            var aggrColumnAs = "sum_" + tableData.TableName + "_" + dataTypeJson;
+            var aggrColumnAs = "sum_" + tableData.TableName + "_" + columnAlias;
 
             var aggrColumn = $"SUM((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::numeric)";
             aggrColumns.TryAdd(aggrColumnAs, aggrColumn);
@@ -148,9 +148,9 @@ namespace Bpm.DynamicQL.Utils
                 throw new UserFriendlyException("table " + tableData.TableName + " not found in avg");
             }
 
-            string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
+            string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var columnAlias);
 
-            var aggrColumnAs = "avg_" + tableData.TableName + "_" + dataTypeJson;
+            var aggrColumnAs = "avg_" + tableData.TableName + "_" + columnAlias;
 
             var aggrColumn = $"AVG((\"{tableData.TableName}\".\"Document\"->>'{EscapeLiteral(alternateColumnName)}')::numeric)";
             aggrColumns.TryAdd(aggrColumnAs, aggrColumn);
@@ -277,22 +277,22 @@ namespace Bpm.DynamicQL.Utils
 
             if (tableData.IsDynamic)
             {
-                string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson);
+                string alternateColumnName = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var columnAlias);
                 if ("ID".Equals(alternateColumnName.ToUpper()))
                 {
-                    return $" '{EscapeLiteral(dataTypeJson)}',\"{tableData.TableName}\".\"Id\" ";
+                    return $" '{EscapeLiteral(columnAlias)}',\"{tableData.TableName}\".\"Id\" ";
                 }else if (ColumnNames.DynamicEntityStaticColumns.Contains(alternateColumnName))
                 {
-                    return $" '{EscapeLiteral(dataTypeJson)}',\"{tableData.TableName}\".\"{alternateColumnName}\" ";
+                    return $" '{EscapeLiteral(columnAlias)}',\"{tableData.TableName}\".\"{alternateColumnName}\" ";
                 }
                 else
                 {
-                    return $" '{EscapeLiteral(dataTypeJson)}',\"{tableData.TableName}\".\"Document\"->'{EscapeLiteral(alternateColumnName)}' ";
+                    return $" '{EscapeLiteral(columnAlias)}',\"{tableData.TableName}\".\"Document\"->'{EscapeLiteral(alternateColumnName)}' ";
                 }
             }
 
-            string alternateColumnName2 = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var dataTypeJson2);
-            return $" '{EscapeLiteral(dataTypeJson2)}',\"{tableData.TableName}\".\"{EscapeIdentifier(NormalizeHelper.ColumnNames(alternateColumnName2, tableData.Key))}\" ";
+            string alternateColumnName2 = CommonHelper.GetAlternateColumnName(tableData.ColumnName, out var columnAlias2);
+            return $" '{EscapeLiteral(columnAlias2)}',\"{tableData.TableName}\".\"{EscapeIdentifier(NormalizeHelper.ColumnNames(alternateColumnName2, tableData.Key))}\" ";
         }
 
         private static string EscapeLiteral(string value)

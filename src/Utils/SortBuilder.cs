@@ -32,8 +32,8 @@ namespace Bpm.DynamicQL.Utils
 
                 string columnName = keys[1];
                 ResourceKey columnKey = tableNames[columnTableName];
-                bool isStaticCol = IsNotStaticColumn(columnName);
-                if (columnKey.IsDynamic && isStaticCol)
+                bool isNotStaticCol = IsNotStaticColumn(columnName);
+                if (columnKey.IsDynamic && isNotStaticCol)
                 {
                     string columnLiteral = QuoteLiteral(columnName);
                     if (string.IsNullOrEmpty(sort.Type))
@@ -64,8 +64,8 @@ namespace Bpm.DynamicQL.Utils
             else
             {
                 var tableKey = tableNames.First();
-                bool isStaticCol = IsNotStaticColumn(sort.Selector);
-                if (tableKey.Value.IsDynamic && isStaticCol)
+                bool isNotStaticCol = IsNotStaticColumn(sort.Selector);
+                if (tableKey.Value.IsDynamic && isNotStaticCol)
                 {
                     string selectorLiteral = QuoteLiteral(sort.Selector);
                     if (string.IsNullOrEmpty(sort.Type))
