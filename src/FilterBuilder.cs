@@ -322,7 +322,7 @@ namespace Bpm.DynamicQL
         private static string GetOperandAndValue(string paramName, string op, JValue value, ILogger logger, out string valuePart)
         {
             valuePart = string.Empty;
-            logger?.Info("value tyoe iss:::paramName:" + paramName);
+            logger?.Info("value type is:::paramName:" + paramName);
             if (!AllowedOperators.Contains(op))
             {
                 throw new UserFriendlyException($"{op} operator is not supported in filter");
@@ -337,7 +337,7 @@ namespace Bpm.DynamicQL
                 valuePart = $"'{dateValue:yyyy-MM-dd HH:mm:ss.fff}'";
                 return $" {op} '{dateValue:yyyy-MM-dd HH:mm:ss.fff}'";
             }
-            logger?.Info("value tyoe iss:::" + value.Type);
+            logger?.Info("value type is:::" + value.Type);
             if (value.ToString().Contains("::"))
             {
                 var valueArray = value.ToString().Split(new[] {"::"}, 2, StringSplitOptions.RemoveEmptyEntries);

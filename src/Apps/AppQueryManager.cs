@@ -51,7 +51,6 @@ namespace Bpm.DynamicQL.Apps
         {
             return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
-                var inputStr = JsonConvert.SerializeObject(input, Formatting.Indented);
                 var parameters = new List<NpgsqlParameter>();
 
                 int? TenantId = _unitOfWorkManager.Current.GetTenantId();

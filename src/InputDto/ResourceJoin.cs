@@ -124,7 +124,7 @@ namespace Bpm.DynamicQL.InputDto
                 case ("<=" or "less or equals" or "less or equal"):
                     return "<=";
                 default:
-                    return "="; ;
+                    return "=";
             }
         }
 

@@ -46,7 +46,6 @@ namespace Bpm.DynamicQL.Resources
         {
             return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
-                var inputStr = JsonConvert.SerializeObject(input, Formatting.Indented);
 
                 List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
                 var TenantId = _unitOfWorkManager.Current.GetTenantId();
@@ -326,8 +325,6 @@ namespace Bpm.DynamicQL.Resources
                 {
                     Logger.Info("ParameterName:" + par.ParameterName);
                     Logger.Info("Value:" + par.Value);
-                    Logger.Info("ParameterName:" + par.ParameterName);
-                    Logger.Info("Value:" + par.Value);
                     Logger.Info("DataTypeName:" + par.DataTypeName);
                     Logger.Info("NpgsqlDbType:" + par.NpgsqlDbType);
                     Logger.Info("PostgresType:" + par.PostgresType);
@@ -605,7 +602,6 @@ namespace Bpm.DynamicQL.Resources
         {
             return await _unitOfWorkManager.WithUnitOfWorkAsync(async () =>
             {
-                var inputStr = JsonConvert.SerializeObject(input, Formatting.Indented);
 
                 List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
                 var TenantId = _unitOfWorkManager.Current.GetTenantId();
@@ -850,7 +846,6 @@ namespace Bpm.DynamicQL.Resources
                 }
                 using (_unitOfWorkManager.Current.DisableFilter(AbpDataFilters.MayHaveTenant))
                 {
-                    var inputStr = JsonConvert.SerializeObject(input, Formatting.Indented);
                     List<NpgsqlParameter> parameters = new List<NpgsqlParameter>();
 
                     if (input.Key == null)

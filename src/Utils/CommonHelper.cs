@@ -16,8 +16,7 @@ internal static class CommonHelper
 
     internal static ResourceKey GetKey(string Key, out string KeyAs)
     {
-        Key = GetAlternateTableName(Key, out var ki);
-        KeyAs = ki;
+        Key = GetAlternateTableName(Key, out KeyAs);
         var tableName = GetMappedTableNames(Key);
         if (string.IsNullOrEmpty(tableName))
         {
@@ -146,7 +145,7 @@ internal static class CommonHelper
 
     internal static string GetJsonBuildObject(string Key, string KeyAs)
     {
-        var li = Key switch
+        return Key switch
         {
             "BpmUsers" => GetJsonBuildObjectUser(KeyAs),
             "BpmOrganizationUnits" => GetJsonBuildObjectOrganizationUnits(KeyAs),
@@ -158,8 +157,6 @@ internal static class CommonHelper
             "BpmWorkflowTasks" => "",
             _ => string.Empty,
         };
-
-        return li;
     }
 
     internal static string GetJsonBuildObjectOrganizationUnitRoles(string KeyAs)
@@ -206,7 +203,7 @@ internal static class CommonHelper
 
     internal static string GetJsonBuildObjectInsideJoin(string Key, string KeyAs)
     {
-        var condition = Key switch
+        return Key switch
         {
             "BpmUsers" => $" '{KeyAs}', jsonb_build_object('id',\"{KeyAs}\".\"Id\",'tenantId',\"{KeyAs}\".\"TenantId\",'userName',\"{KeyAs}\".\"UserName\",'name', \"{KeyAs}\".\"Name\",'surname', \"{KeyAs}\".\"Surname\", 'emailAddress', \"{KeyAs}\".\"EmailAddress\", 'profilePictureId', \"{KeyAs}\".\"ProfilePictureId\", 'phoneNumber', \"{KeyAs}\".\"PhoneNumber\")",
             "BpmOrganizationUnits" => $" '{KeyAs}', jsonb_build_object('id',\"{KeyAs}\".\"Id\",'tenantId',\"{KeyAs}\".\"TenantId\",'parentId',\"{KeyAs}\".\"ParentId\",'displayName', \"{KeyAs}\".\"DisplayName\",'code', \"{KeyAs}\".\"Code\")",
@@ -219,8 +216,6 @@ internal static class CommonHelper
             "tasks" => "",
             _ => string.Empty,
         };
-
-        return condition;
     }
 
     internal static string GetJsonBuildObjectAppInstance(string tableAlternate)

@@ -64,7 +64,7 @@ namespace Bpm.DynamicQL.Utils
 
             string targetKeyName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
 
-            string jsonStringQuery = sourceType == "text" || targetType == "text" ? "->>" : "->>";
+            string jsonStringQuery = "->>";
             string res = $@"{join.Type} ""{nameof(DynamicEntity)}"" AS ""{targetKeyAs}"" ON ";
 
             if (StaticColumns.ResourceTableColumns.Contains(sourceKeyName))
@@ -101,7 +101,7 @@ namespace Bpm.DynamicQL.Utils
             string sourceKeyName = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             string targetKeyName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
 
-            string jsonStringQuery = targetType.Equals("text") ? "->>" : "->>";
+            string jsonStringQuery = "->>";
 
             string whereClause= StaticColumns.ResourceTableColumns.Contains(targetKeyName)
                 ? $@"""{sourceKeyAs}"".""{sourceKeyName}"" {join.On} ""{targetKeyAs}"".""{targetKeyName}"""
@@ -125,7 +125,7 @@ namespace Bpm.DynamicQL.Utils
             string sourceKey = CommonHelper.GetKeyTypes(join.Sf, out string sourceType);
             string targetKeyName = CommonHelper.GetKeyTypes(join.Tf, out string targetType);
 
-            string jsonStringQuery = sourceType.Equals("text") ? "->>" : "->>";
+            string jsonStringQuery = "->>";
             string whereClause = StaticColumns.ResourceTableColumns.Contains(sourceKey)
                 ? $@"""{sourceKeyAs}"".""{sourceKey}"" {join.On} ""{targetKeyAs}"".""{targetKeyName}"""
                 : $@"(""{sourceKeyAs}"".""{nameof(DynamicEntity.Document)}""{jsonStringQuery}'{sourceKey}')::{sourceType} {join.On} ""{targetKeyAs}"".""{targetKeyName}""";
