@@ -7,10 +7,8 @@ using Bpm.DynamicQL.Utils;
 using Bpm.EntityFrameworkCore;
 using Bpm.Resource;
 using Bpm.Resources;
-using Newtonsoft.Json;
 using Npgsql;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -127,39 +125,8 @@ namespace Bpm.DynamicQL.Activities
                 joins += $@" INNER JOIN ""{activityInstanceAsKey.TableName}"" AS ""{activityInstanceAs}"" ON ""{activityInstanceAs}"".""AppInstanceId"" = ""{mainkeyAs}"".""Id"" ";
                 joins += $@" INNER JOIN ""{processInstanceAsKey.TableName}"" AS ""{processInstanceAs}"" ON ""{processInstanceAs}"".""Id"" = ""{activityInstanceAs}"".""ProcessInstanceId"" ";
 
-                string columns = string.Empty;
-
                 var aggrColumns = new Dictionary<string, string>();
-                if (!buildObject)
-                {
-                    columns = ColumnBuilder.ColumnBuild(input.Columns, tableNames, ref aggrColumns);
-                }
-
-                string groupsInSelect = string.Empty;
-                string groupQuery = string.Empty;
-                if (input.Group != null && input.Group.Count > 0)
-                {
-                    groupsInSelect = GroupBuilder.GroupBuild(input.Group, tableNames, out groupQuery);
-                    if (string.IsNullOrEmpty(columns))
-                    {
-                        columns = groupsInSelect;
-                    }
-                    else
-                    {
-                        columns += "," + groupsInSelect;
-                    }
-                    buildObject = false;
-                    groupQuery = " GROUP BY " + groupQuery;
-                }
-
-                jsonBuildObject += ")";
-                var selectQuery = "SELECT ";
-                if (buildObject)
-                {
-                    selectQuery += jsonBuildObject + $" AS \"{nameof(ResourceDataModel.Document)}\" FROM ";
-                }
-                else
-                    selectQuery += $"jsonb_build_object({columns}) AS \"{nameof(ResourceDataModel.Document)}\" FROM ";
+                var selectQuery = SelectQuery(buildObject, jsonBuildObject, input.Columns, input.Group, tableNames, aggrColumns, out var groupQuery);
 
                 if (!TenantId.HasValue)
                     mainWhere = $" WHERE \"{mainkeyAs}\".\"{nameof(DynamicEntityParentModel.TenantId)}\" IS NULL AND \"{mainkeyAs}\".\"IsDeleted\"=false ";
@@ -220,29 +187,8 @@ namespace Bpm.DynamicQL.Activities
 
                 selectQuery += $"\"{mainKey.TableName}\" AS \"{mainkeyAs}\"";
 
-                string filter = string.Empty;
-
-                if (input.Filter != null)
-                {
-                    string filterExpression = JsonConvert.SerializeObject(input.Filter);
-                    string filterQuery = FilterBuilder.Convert(filterExpression, tableNames, aggrColumns, false, mainkeyAs, ref parameters, null);
-                    if (!string.IsNullOrWhiteSpace(filterQuery))
-                    {
-                        filter = " AND (" + filterQuery + ")";
-                    }
-                }
-
-                if (input.Query != null && input.Query.Rules != null && input.Query.Rules.Count > 0)
-                {
-                    StringBuilder filterQuery = FilterQueryBuilder.Convert(input.Query, tableNames, ref parameters);
-                    filter += $" AND ({filterQuery})";
-                }
-
-                string orderBy = string.Empty;
-                if (input.Sort != null && input.Sort.Count > 0)
-                {
-                    orderBy = "ORDER BY " + string.Join(",", input.Sort.Select(sort => SortBuilder.Convert(sort, tableNames)));
-                }
+                var filter = FilterQuery(input.Filter, input.Query, tableNames, aggrColumns, mainkeyAs, ref parameters);
+                var orderBy = OrderBy(input.Sort, tableNames);
 
                 var command = $"{selectQuery} {joins} {mainWhere} {filter} {groupQuery} {orderBy}";
                 Logger.Debug("activities command: " + command);
